@@ -117,10 +117,9 @@ namespace MIROLIX.Flux
                 /// Solo la creamos si no existe...
                 table.CreateIfNotExistsAsync().Wait();
             }
-            // databaseAccess is assigned only for the Database type. The write path reads it
-            // whenever the type name contains "Database", and the DatabaseAccess property can
-            // replace it afterwards.
-            if (storageType == EventLogStorageType.Database)
+            // databaseAccess is kept for every type whose name contains "Database", as the write
+            // path reads it for those; the DatabaseAccess property can replace it afterwards.
+            if (storageType.ToString().IndexOf(EventLogStorageType.Database.ToString()) > -1)
             {
                 this.databaseAccess = dbAccess;
             }

@@ -6,7 +6,6 @@ using System.Data;
 using System.IO;
 using System.Text;
 using System.Linq;
-using MIROLIX.Flux.Exceptions;
 using System.Reflection;
 
 namespace MIROLIX.Flux.Configuration
@@ -873,6 +872,9 @@ namespace MIROLIX.Flux.Configuration
         public Dictionary<string, object> LoadQueueSettings(string queueName)
         {
             Dictionary<string, object> customsettings = new Dictionary<string, object>();
+            // The file loader sets the result only on failure, so it is reset here as in
+            // LoadWorkerSettings; an earlier failure must not fail this load.
+            _fluxResult = new FluxResult(GetCurrentMethod());
             try
             {
                 if (sourceMode == WorkerSettingsSourceMode.Database)

@@ -61,8 +61,9 @@ namespace MIROLIX.Flux.Runtime
 
             // Any explicit OnceAt time overrides the configured daily frequency type.
             if (TimeSpan.Compare(onceAt, TimeSpan.MinValue) > 0) dailyFrequencyType = Schedule.DailyFrequencyType.OnceAt;
-            // Second-based schedules are held to at least 3. For example, every = 1 becomes 3.
-            if (dailyFrequencyType == Schedule.DailyFrequencyType.Seconds && every < 3) every = 3;
+            // Second-based schedules are held to at least 3 seconds. For example, a frequency
+            // every 1 second becomes every 3.
+            if (dailyFrequencyType == Schedule.DailyFrequencyType.Seconds && everyMinutesEveryXMinutes < 3) everyMinutesEveryXMinutes = 3;
 
             // The unbounded defaults (MinValue and MaxValue) leave the time window and the date
             // range open when they are not configured.

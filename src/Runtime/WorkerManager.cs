@@ -180,6 +180,7 @@ namespace MIROLIX.Flux.Runtime
                             if (_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out cntPLLC))
                             {
                                 _configManager.WorkerSettings[name.ToString()] = cntPLLC;
+                                _workerProcessLogListCapacity = cntPLLC;
                             }
                             break;
                         case WorkerSettingsParametersName.ReportStatusInterval:
@@ -1042,7 +1043,7 @@ namespace MIROLIX.Flux.Runtime
                                                 AddProcessLogEntry(ProcessLogEntry.NewEntry(null, ProcessLogEntryType.AddMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", addToQueueName));
                                                 if (queueResult.HasError)
                                                 {
-                                                    _eventLog.WriteLog(EventType.Error, "MessageReceived().AddMessage()", queueResult.Exception, string.Format("Error agregando mensaje a Queue: {0}", addToQueueName), null);
+                                                    _eventLog.WriteLog(EventType.Error, "MessageReceived().AddMessage()", queueResult.Exception, string.Format("Error agregando mensaje a Queue: {0}", addToQueueName), (Dictionary<string, object>)null);
                                                 }
                                             }
                                             catch (Exception ex)
@@ -1051,7 +1052,7 @@ namespace MIROLIX.Flux.Runtime
                                                 queueResult = new FluxResult(GetCurrentMethod(), ex);
 
                                                 AddProcessLogEntry(ProcessLogEntry.NewEntry(null, ProcessLogEntryType.ErrorAddMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", addToQueueName));
-                                                _eventLog.WriteLog(EventType.Error, "MessageReceived().AddMessage()", ex, string.Format("Error agregando mensaje a Queue: {0}", addToQueueName), null);
+                                                _eventLog.WriteLog(EventType.Error, "MessageReceived().AddMessage()", ex, string.Format("Error agregando mensaje a Queue: {0}", addToQueueName), (Dictionary<string, object>)null);
                                             }
                                         }
                                         else

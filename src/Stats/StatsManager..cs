@@ -89,7 +89,7 @@ namespace MIROLIX.Flux.Stats
                 // Check if stats data is gonna to be stored as XML and build the totStatsXML field
                 if (storageDataType.ToString().Contains(StorageDataType.xml.ToString()))
                 {
-                    totStatsXML = Core.SerializeObjectToXML(keyValuePair.Value, rootNodeName: "Flux");
+                    totStatsXML = Core.SerializeObjectToXML(keyValuePair.Value, rootNode: "Flux");
                 }
 
                 // Add data to the spflux.ThreadStats (Inform ThreadStats to Database returning the Messages of stats storaged at Database)
@@ -175,7 +175,7 @@ namespace MIROLIX.Flux.Stats
             // Check if stats data is gonna to be stored as XML and build the totStatsXML field
             if (storageDataType.ToString().Contains(StorageDataType.xml.ToString()))
             {
-                totStatsXML = Core.SerializeObjectToXML(totsA, rootNodeName: "Flux");
+                totStatsXML = Core.SerializeObjectToXML(totsA, rootNode: "Flux");
             }
 
             // Add data to the spflux.WorkerStats (Inform WorkerStats to Database returning the Messages of stats storaged at Database)
@@ -307,7 +307,7 @@ namespace MIROLIX.Flux.Stats
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToXML(totsThread, rootNodeName: "Flux"));
+                                outputFile.Write(Core.SerializeObjectToXML(totsThread, rootNode: "Flux"));
                             }
                             catch (Exception ex)
                             {
@@ -384,7 +384,7 @@ namespace MIROLIX.Flux.Stats
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToXML(totsThread, rootNodeName: "Flux"));
+                                outputFile.Write(Core.SerializeObjectToXML(totsThread, rootNode: "Flux"));
                             }
                             catch (Exception ex)
                             {
@@ -473,7 +473,7 @@ namespace MIROLIX.Flux.Stats
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToXML(totsA, rootNodeName: "Flux"));
+                                outputFile.Write(Core.SerializeObjectToXML(totsA, rootNode: "Flux"));
                             }
                             catch (Exception ex)
                             {
@@ -548,7 +548,7 @@ namespace MIROLIX.Flux.Stats
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToXML(totsA, rootNodeName: "Flux"));
+                                outputFile.Write(Core.SerializeObjectToXML(totsA, rootNode: "Flux"));
                             }
                             catch (Exception ex)
                             {
