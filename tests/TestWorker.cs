@@ -72,7 +72,7 @@ namespace BackEnd.Tests
         public WorkerManager Start()
         {
             WriteSettings();
-            Worker = BackEnd.Worker.Program.CreateWorker(Name, 1, null, new Dictionary<string, object> { { "SettingsSourceMode", "File" } });
+            Worker = BackEnd.Worker.Program.CreateWorker(Name, 1, null, new Dictionary<string, object>(WorkerSettings));
             Worker.OnEventLogWrited += (sender, e) => { lock (Events) Events.Add(e.EventLogEntry); };
             Worker.Start();
             for (int i = 0; i < 100; i++)
