@@ -27,6 +27,7 @@ namespace BackEnd.Tests
         public readonly Dictionary<string, Dictionary<string, object>> Threads = new Dictionary<string, Dictionary<string, object>>();
         public readonly List<EventLogEntry> Events = new List<EventLogEntry>();
         public WorkerManager Worker;
+        public string ConnectionString;
 
         public TestWorker()
         {
@@ -72,7 +73,7 @@ namespace BackEnd.Tests
         public WorkerManager Start()
         {
             WriteSettings();
-            Worker = BackEnd.Worker.Program.CreateWorker(Name, 1, null, new Dictionary<string, object>(WorkerSettings));
+            Worker = BackEnd.Worker.Program.CreateWorker(Name, 1, ConnectionString, new Dictionary<string, object>(WorkerSettings));
             Worker.OnEventLogWrited += (sender, e) => { lock (Events) Events.Add(e.EventLogEntry); };
             Worker.Start();
             for (int i = 0; i < 100; i++)

@@ -294,6 +294,9 @@ namespace MIROLIX.Flux.Configuration
         /// <returns></returns>
         private Dictionary<string, object> LoadFileWorkerSettings()
         {
+            // A read starts as a success, so an earlier failure (such as the database one before
+            // a DatabaseOrFile fallback) does not fail it.
+            _fluxResult = new FluxResult(GetCurrentMethod());
             Dictionary<string, object> workerSettings = new Dictionary<string, object>();
             // Tipo de parametros diccionario
             Dictionary<string, object> diccParams = null;
@@ -382,8 +385,7 @@ namespace MIROLIX.Flux.Configuration
         /// </summary>
         public Dictionary<string, object> LoadWorkerSettings()
         {
-            // The result is reset to a success here. The file loaders below set it only on
-            // failure, so their HasError checks rely on this reset. The SourceMode read right
+            // The result is reset to a success here. The SourceMode read right
             // after needs WorkerSettings to already hold SettingsSourceMode; a missing key or bad
             // name ends in the catch below and returns null.
             _fluxResult = new FluxResult("ConfigManager.LoadWorkerSettings()");
@@ -480,6 +482,9 @@ namespace MIROLIX.Flux.Configuration
 
         private Dictionary<string, Dictionary<string, object>> LoadFileThreadSettings()
         {
+            // A read starts as a success, so an earlier failure (such as the database one before
+            // a DatabaseOrFile fallback) does not fail it.
+            _fluxResult = new FluxResult(GetCurrentMethod());
             Dictionary<string, Dictionary<string, object>> threadSettings = new Dictionary<string, Dictionary<string, object>>();
             // Tipo de parametros diccionario
             Dictionary<string, object> diccParams = null;
@@ -781,6 +786,9 @@ namespace MIROLIX.Flux.Configuration
 
         private Dictionary<string, object> LoadFileQueueSettings(string queueName)
         {
+            // A read starts as a success, so an earlier failure (such as the database one before
+            // a DatabaseOrFile fallback) does not fail it.
+            _fluxResult = new FluxResult(GetCurrentMethod());
             Dictionary<string, object> tcustomsettings = new Dictionary<string, object>();
             string pathFile = CurrentFolder();
             string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_{2}_qst.cflx2", workerName, instanceNumber, queueName);
@@ -872,9 +880,6 @@ namespace MIROLIX.Flux.Configuration
         public Dictionary<string, object> LoadQueueSettings(string queueName)
         {
             Dictionary<string, object> customsettings = new Dictionary<string, object>();
-            // The file loader sets the result only on failure, so it is reset here as in
-            // LoadWorkerSettings; an earlier failure must not fail this load.
-            _fluxResult = new FluxResult(GetCurrentMethod());
             try
             {
                 if (sourceMode == WorkerSettingsSourceMode.Database)
