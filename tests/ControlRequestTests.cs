@@ -26,9 +26,9 @@ namespace BackEnd.Tests
 
                 using (WorkerClient client = new WorkerClient(worker.Port))
                 {
-                    Assert.Equal("OK", client.Send(WorkerRequestType.CheckOnly)["ResponseCode"]);
-                    Assert.Equal("OK", client.Send(WorkerRequestType.MessageToQueue, "Message", message, "QueueName", input)["ResponseCode"]);
-                    Assert.Equal("OK", client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.CheckOnly)["ResponseCode"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.MessageToQueue, "Message", message, "QueueName", input)["ResponseCode"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
                     Assert.Equal("m1", Assert.Single(worker.Drain(outA)).Id);
 
                     JObject stats = client.Send(WorkerRequestType.SendStats);
@@ -36,16 +36,16 @@ namespace BackEnd.Tests
                     Assert.Equal(1, (int)data["ThreadStats"]["1"]["EndAction_Count"]);
                     Assert.Equal(5, ((JArray)data["WorkerLog"]["ProcessLogEntries"]).Count);
 
-                    Assert.Equal("OK", client.Send(WorkerRequestType.ForceReportStats)["ResponseCode"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceReportStats)["ResponseCode"]);
                     foreach (string file in new[] { "_1_json_wts.rflx2", "_1_xml_wts.rflx2", "_1_json_wws.rflx2", "_1_xml_wws.rflx2" })
                         Assert.True(File.Exists(Path.Combine(worker.Folder, worker.Name + file)), file);
                     Assert.Contains("\"EndAction_Count\":1", File.ReadAllText(Path.Combine(worker.Folder, worker.Name + "_1_json_wts.rflx2")));
 
                     JObject start = client.Send(WorkerRequestType.StartWorker);
-                    Assert.Equal("INFO", start["ResponseCode"]);
-                    Assert.Equal("Método no implementado", start["ResponseDescription"]);
-                    Assert.Equal("INFO", client.Send(WorkerRequestType.StopWorker)["ResponseCode"]);
-                    Assert.Equal("ERROR", client.Send(WorkerRequestType.SaveSettingsToDatabase)["ResponseCode"]);
+                    Assert.Equal("INFO", (string)start["ResponseCode"]);
+                    Assert.Equal("Método no implementado", (string)start["ResponseDescription"]);
+                    Assert.Equal("INFO", (string)client.Send(WorkerRequestType.StopWorker)["ResponseCode"]);
+                    Assert.Equal("ERROR", (string)client.Send(WorkerRequestType.SaveSettingsToDatabase)["ResponseCode"]);
                 }
             }
         }
@@ -61,16 +61,16 @@ namespace BackEnd.Tests
 
                 using (WorkerClient client = new WorkerClient(worker.Port))
                 {
-                    Assert.Equal("ERROR", client.SendRaw(Encoding.UTF8.GetBytes("not json++\n\t"))["ResponseCode"]);
-                    Assert.Equal("NOTOK", client.Send(WorkerRequestType.ForceExecutionThread)["ResponseCode"]);
-                    Assert.Equal("ERROR", client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "9")["ResponseCode"]);
-                    Assert.Equal("NOTOK", client.Send(WorkerRequestType.MessageToQueue, "QueueName", input)["ResponseCode"]);
+                    Assert.Equal("ERROR", (string)client.SendRaw(Encoding.UTF8.GetBytes("not json++\n\t"))["ResponseCode"]);
+                    Assert.Equal("NOTOK", (string)client.Send(WorkerRequestType.ForceExecutionThread)["ResponseCode"]);
+                    Assert.Equal("ERROR", (string)client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "9")["ResponseCode"]);
+                    Assert.Equal("NOTOK", (string)client.Send(WorkerRequestType.MessageToQueue, "QueueName", input)["ResponseCode"]);
                     JObject empty = client.Send(WorkerRequestType.MessageToQueue, "Message", "null", "QueueName", input);
-                    Assert.Equal("Invalid Message. Empty object.", empty["ResponseDescription"]);
-                    Assert.Equal("ERROR", client.Send(WorkerRequestType.MessageToQueue, "Message", "{\"Id\":\"m\"}", "QueueName", "unknown")["ResponseCode"]);
+                    Assert.Equal("Invalid Message. Empty object.", (string)empty["ResponseDescription"]);
+                    Assert.True((bool)client.Send(WorkerRequestType.MessageToQueue, "Message", "{\"Id\":\"m\"}", "QueueName", "unknown")["Parameters"]["FluxResult"]["HasError"]);
 
                     JObject malformed = client.Send(WorkerRequestType.ChangeSettings, "ThreadSettings", "[1,2]");
-                    Assert.Equal("ChangeSettings Status: Worker=0, Thread=3, Queue=0", malformed["ResponseDescription"]);
+                    Assert.Equal("ChangeSettings Status: Worker=0, Thread=3, Queue=0", (string)malformed["ResponseDescription"]);
                     Assert.NotNull(malformed["Parameters"]["ThreadSettingsComments"]);
                     Assert.True((bool)malformed["Parameters"]["FluxResultThreadSettings"]["HasError"]);
                 }
@@ -97,15 +97,15 @@ namespace BackEnd.Tests
                         "WorkerSettings", JsonConvert.SerializeObject(worker.WorkerSettings),
                         "ThreadSettings", JsonConvert.SerializeObject(worker.Threads),
                         "QueueSettings", "{}");
-                    Assert.Equal("ChangeSettings Status: Worker=2, Thread=2, Queue=2", change["ResponseDescription"]);
-                    Assert.Equal("OK", client.Send(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
+                    Assert.Equal("ChangeSettings Status: Worker=2, Thread=2, Queue=2", (string)change["ResponseDescription"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
 
                     Assert.Equal(new[] { "1", "3" }, new List<string>(manager.ProcessThreadList.Keys).ToArray());
                     Assert.Same(oldSchedule, manager.ProcessThreadList["1"].Schedule);
                     Assert.Equal(30 * 60 * 1000, oldSchedule.Interval);
                     Assert.True(manager.ProcessThreadList["3"].IsLoaded);
 
-                    Assert.Equal("OK", client.Send(WorkerRequestType.SaveSettingsToFile)["ResponseCode"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.SaveSettingsToFile)["ResponseCode"]);
                 }
                 manager.Stop();
 
@@ -115,8 +115,8 @@ namespace BackEnd.Tests
 
                 worker.Threads.Remove("3");
                 worker.WriteSettings();
-                Assert.Equal("OK", worker.Request(WorkerRequestType.ReloadSettings)["ResponseCode"]);
-                Assert.Equal("OK", worker.Request(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ReloadSettings)["ResponseCode"]);
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
                 Assert.Equal(new[] { "1" }, new List<string>(manager.ProcessThreadList.Keys).ToArray());
             }
         }

@@ -85,9 +85,9 @@ namespace BackEnd.Tests
 
                     using (WorkerClient client = new WorkerClient(worker.Port))
                     {
-                        Assert.Equal("OK", client.Send(WorkerRequestType.MessageToQueue, "QueueName", input, "Message", "{\"Id\":\"m1\",\"Body\":{\"Action\":\"Notify\"}}")["ResponseCode"]);
-                        Assert.Equal("OK", client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
-                        Assert.Equal("OK", client.Send(WorkerRequestType.ForceReportStats)["ResponseCode"]);
+                        Assert.Equal("OK", (string)client.Send(WorkerRequestType.MessageToQueue, "QueueName", input, "Message", "{\"Id\":\"m1\",\"Body\":{\"Action\":\"Notify\"}}")["ResponseCode"]);
+                        Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
+                        Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceReportStats)["ResponseCode"]);
                     }
 
                     Assert.Equal("m1", Assert.Single(notified).Message.Id);

@@ -39,7 +39,7 @@ namespace BackEnd.Tests
                 TestWorker.Assert(inQueue.AddMessage(Message("m2", "Kind", "B")));
                 TestWorker.Assert(inQueue.AddMessage(Message("m3", "Kind", "A", "Action", "Forward", "QueueName", side)));
                 TestWorker.Assert(inQueue.AddMessage(Message("m4", "Action", "Notify")));
-                Assert.Equal("OK", worker.Request(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
 
                 Assert.Null(inQueue.GetMessage());
                 Assert.Equal(new[] { "m1", "m3" }, Ids(worker.Drain(outA)));
@@ -49,7 +49,7 @@ namespace BackEnd.Tests
                 Assert.Empty(worker.Drain(error));
 
                 TestWorker.Assert(inQueue.AddMessage(Message("m5", "Kind", "A", "Action", "Refuse")));
-                Assert.Equal("OK", worker.Request(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
 
                 Assert.Equal(new[] { "m5" }, Ids(worker.Drain(error)));
                 Assert.Empty(worker.Drain(outA));
