@@ -7,14 +7,24 @@ using Xunit;
 
 namespace BackEnd.Tests
 {
+    /// <summary>
+    /// Runs where Azurite's connection string is given (.ci/run starts Azurite and gives it), else is skipped.
+    /// </summary>
+    public sealed class AzuriteFactAttribute : FactAttribute
+    {
+        public AzuriteFactAttribute()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AZURITE_TABLE_CONNECTION_STRING")))
+                Skip = "AZURITE_TABLE_CONNECTION_STRING is not set: start Azurite as the README says.";
+        }
+    }
+
     public class AzureTableEventLogTests
     {
-        [Fact]
+        [AzuriteFact]
         public void EventLogInsertsEachRecordableEntryIntoItsTable()
         {
-            // .ci/run starts Azurite's table service and hands its connection string here
             string connectionString = Environment.GetEnvironmentVariable("AZURITE_TABLE_CONNECTION_STRING");
-            Assert.False(string.IsNullOrEmpty(connectionString), "AZURITE_TABLE_CONNECTION_STRING is not set: start Azurite as the README says.");
             string tableName = "FluxEventLog" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
             EventLog eventLog = new EventLog("w1", 2, "Worker", "P1", "Process", "7", "server", null, null, "owner", 0, EventLogStorageType.AzureTableStorage, StorageDataType.json, connectionString, null, null, 1, "test", tableName, "spflux_eventlog_insert", true);

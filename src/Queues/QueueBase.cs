@@ -22,10 +22,10 @@ namespace MIROLIX.Flux.Queues
             QueueType = queueType;
             Description = SettingText(settings, "Description");
             Location = SettingText(settings, "Location");
-            ExpirationTimeout = SettingText(settings, "ExpirationTimeout") != null ? TimeSpan.Parse(SettingText(settings, "ExpirationTimeout")) : TimeSpan.Zero;
-            MaxMessageSize = SettingText(settings, "MaxMessageSize") != null ? long.Parse(SettingText(settings, "MaxMessageSize")) : 0;
+            ExpirationTimeout = TimeSpan.Parse(SettingText(settings, "ExpirationTimeout") ?? "0");
+            MaxMessageSize = long.Parse(SettingText(settings, "MaxMessageSize") ?? "0");
             HashEnabled = Core.ToBoolean(SettingText(settings, "HashEnabled"));
-            HashTimeout = SettingText(settings, "HashTimeout") != null ? TimeSpan.Parse(SettingText(settings, "HashTimeout")) : TimeSpan.Zero;
+            HashTimeout = TimeSpan.Parse(SettingText(settings, "HashTimeout") ?? "0");
             Parameters = settings.ContainsKey("Parameters") ? settings["Parameters"] as Dictionary<string, object> : null;
         }
 
