@@ -1243,9 +1243,9 @@ namespace MIROLIX.Flux
                             );
 
                         // The database layer reports failure through Result instead of throwing.
-                        // Rethrowing here sends the failure to the outer catch, so the method
-                        // returns null for it.
-                        if (databaseAccess.Result.HasError)
+                        // For Database it is rethrown to the outer catch, so the method returns
+                        // null for it; DatabaseOrFile goes on to write the entry to the file.
+                        if (databaseAccess.Result.HasError && eventLogStorageType != EventLogStorageType.DatabaseOrFile)
                         {
                             /// Lanzamos una excepción
                             throw databaseAccess.Result.Exception;

@@ -154,6 +154,26 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void EventLogWithDatabaseOrFileStillWritesTheFileWhenTheDatabaseCannotBeReached()
+        {
+            using (TestWorker worker = new TestWorker())
+            {
+                string folder = Path.Combine(worker.Folder, worker.Name + "log");
+                DatabaseAccess unreachable = new DatabaseAccess { ConnectionString = Database.ConnectionString(TestWorker.FreePort()) };
+                EventLog databaseLog = new EventLog("w", 1, worker.Name, null, null, null, "server", null, null, null, 0, EventLogStorageType.Database, StorageDataType.json, "", unreachable, folder, 1, "test", "FluxEventLog", "spflux_eventlog_insert", true);
+                Assert.Null(databaseLog.WriteLog(EventType.Error, "Class.Database()", "text").Result);
+
+                EventLog bothLog = new EventLog("w", 1, worker.Name, null, null, null, "server", null, null, null, 0, EventLogStorageType.DatabaseOrFile, StorageDataType.json, "", unreachable, folder, 1, "test", "FluxEventLog", "spflux_eventlog_insert", true);
+                bothLog.WriteLog(EventType.Error, "Class.Both()", "text").Wait();
+
+                Assert.True(unreachable.Result.HasError);
+                DateTime date = bothLog.lastEventLog.Peek().EventDateTime;
+                string file = Path.Combine(folder, date.ToString("yyyy"), date.ToString("MM"), date.ToString("dd"), "eventlog_" + date.ToString("yyyy-MM-dd") + ".txt");
+                Assert.Contains("Class.Both()", File.ReadAllText(file));
+            }
+        }
+
+        [Fact]
         public void StatsGoToTheirRowsWithADetailRowPerStatUnlessWithoutDetails()
         {
             using (TestWorker worker = new TestWorker())

@@ -10,7 +10,7 @@ namespace BackEnd.Tests
         [Theory]
         [InlineData("FileSystem")]
         [InlineData("Memory")]
-        public void QueueGivesBackOldestFirstAndNotAgainAfterDelete(string queueType)
+        public void QueueHandsOutOldestFirstAndEachMessageOnce(string queueType)
         {
             using (TestWorker worker = new TestWorker())
             {
@@ -25,8 +25,12 @@ namespace BackEnd.Tests
                 TestWorker.Assert(queue.DeleteMessage(first.PreId, first.PopReceipt));
                 Assert.True(queue.DeleteMessage(first.PreId, first.PopReceipt).HasError);
 
-                Assert.Equal("m2", queue.GetMessage().Id);
-                Assert.Equal(new[] { "m2", "m3" }, TestWorker.Drain(queue).ConvertAll(m => m.Id).ToArray());
+                // handed out and not deleted: not handed out again
+                FluxMessage second = queue.GetMessage();
+                Assert.Equal("m2", second.Id);
+                Assert.Equal(new[] { "m3" }, TestWorker.Drain(queue).ConvertAll(m => m.Id).ToArray());
+                TestWorker.Assert(queue.DeleteMessage(second.PreId, second.PopReceipt));
+                Assert.Null(queue.GetMessage());
             }
         }
 

@@ -48,11 +48,14 @@ namespace BackEnd.Tests
                 Assert.Equal("m4", Assert.Single(notified).Message.Id);
                 Assert.Empty(worker.Drain(error));
 
+                // a refused message goes to the error queue once and does not hold up the next one
                 TestWorker.Assert(inQueue.AddMessage(Message("m5", "Kind", "A", "Action", "Refuse")));
+                TestWorker.Assert(inQueue.AddMessage(Message("m6", "Kind", "A")));
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
                 Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
 
                 Assert.Equal(new[] { "m5" }, Ids(worker.Drain(error)));
-                Assert.Empty(worker.Drain(outA));
+                Assert.Equal(new[] { "m6" }, Ids(worker.Drain(outA)));
             }
         }
 

@@ -27,6 +27,7 @@ namespace BackEnd.Worker
             Dictionary<string, object> initialWorkerSettings = ConfigurationManager.AppSettings.AllKeys.ToDictionary(k => k, k => (object)ConfigurationManager.AppSettings[k]);
             WorkerManager worker = CreateWorker(args[0], int.Parse(args[1]), connectionString != null ? connectionString.ConnectionString : null, initialWorkerSettings);
             worker.OnEventLogWrited += (sender, e) => Console.WriteLine("{0:u} {1} {2} {3}", e.EventLogEntry.EventDateTime, e.EventLogEntry.EventType, e.EventLogEntry.ClassEvent, e.EventLogEntry.Description);
+            worker.OnMessageToWorker += (sender, e) => Console.WriteLine("{0:u} {1} {2} {3}", DateTime.UtcNow, "MessageToWorker", sender.GetType().FullName, Core.SerializeObjectToJSON(e.Message));
 
             ManualResetEvent stopRequested = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) =>

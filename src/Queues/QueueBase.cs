@@ -16,6 +16,12 @@ namespace MIROLIX.Flux.Queues
 
         private long lastInsertionTicks;
 
+        /// <summary>
+        /// Entradas ya entregadas por GetMessage y aún no eliminadas: no se entregan de nuevo
+        /// mientras viva este objeto de cola.
+        /// </summary>
+        private readonly HashSet<string> handedOutEntries = new HashSet<string>();
+
         protected QueueBase(string name, QueueType queueType, Dictionary<string, object> settings)
         {
             Name = name;
@@ -106,7 +112,7 @@ namespace MIROLIX.Flux.Queues
         }
 
         /// <summary>
-        /// El mensaje más antiguo no expirado, o null; los expirados se eliminan.
+        /// El mensaje más antiguo no expirado ni entregado antes, o null; los expirados se eliminan.
         /// </summary>
         public FluxMessage GetMessage()
         {
@@ -114,6 +120,7 @@ namespace MIROLIX.Flux.Queues
             {
                 foreach (string entryName in EntryNames().Where(n => n.StartsWith(MessagePrefix + "_")).OrderBy(n => n, StringComparer.Ordinal))
                 {
+                    if (handedOutEntries.Contains(entryName)) continue;
                     string[] parts = entryName.Split('_');
                     if (long.Parse(parts[(int)FileNameParts.ExpirationTime]) <= DateTime.UtcNow.Ticks)
                     {
@@ -126,6 +133,7 @@ namespace MIROLIX.Flux.Queues
                     FluxMessage message = FluxMessage.DeserializeObject(json);
                     message.PreId = entryName;
                     message.PopReceipt = parts[(int)FileNameParts.MessageId];
+                    handedOutEntries.Add(entryName);
                     return message;
                 }
                 return null;
@@ -140,6 +148,7 @@ namespace MIROLIX.Flux.Queues
                 {
                     if (messageId == null || popReceipt == null || !messageId.EndsWith("_" + popReceipt) || !RemoveEntry(messageId))
                         return new FluxResult(GetCurrentMethod(), new Exception(string.Format("No existe el mensaje {0} en la cola {1}.", messageId, Name)));
+                    handedOutEntries.Remove(messageId);
                 }
                 return new FluxResult(GetCurrentMethod());
             }
