@@ -54,6 +54,15 @@ namespace BackEnd.Tests
             }
         }
 
+        /// <summary>
+        /// The day's file of the log's first entry: folder\yyyy\MM\dd\eventlog_yyyy-MM-dd.txt.
+        /// </summary>
+        private static string DayFile(string folder, EventLog eventLog)
+        {
+            DateTime date = eventLog.lastEventLog.Peek().EventDateTime;
+            return Path.Combine(folder, date.ToString("yyyy"), date.ToString("MM"), date.ToString("dd"), "eventlog_" + date.ToString("yyyy-MM-dd") + ".txt");
+        }
+
         [Fact]
         public void WorkerInDatabaseModeLoadsItsSettingsAndBinaryPlugInAndWritesEventsAndStatsRows()
         {
@@ -147,9 +156,7 @@ namespace BackEnd.Tests
                 Assert.Equal(id, (string)row["IdEventLog"]);
                 Assert.Contains("Class.Both()", (string)row["JSONData"]);
                 Assert.StartsWith("<Flux>", (string)row["XMLData"]);
-                DateTime date = bothLog.lastEventLog.Peek().EventDateTime;
-                string file = Path.Combine(folder, date.ToString("yyyy"), date.ToString("MM"), date.ToString("dd"), "eventlog_" + date.ToString("yyyy-MM-dd") + ".txt");
-                Assert.Contains(id, File.ReadAllText(file));
+                Assert.Contains(id, File.ReadAllText(DayFile(folder, bothLog)));
             }
         }
 
@@ -167,9 +174,7 @@ namespace BackEnd.Tests
                 bothLog.WriteLog(EventType.Error, "Class.Both()", "text").Wait();
 
                 Assert.True(unreachable.Result.HasError);
-                DateTime date = bothLog.lastEventLog.Peek().EventDateTime;
-                string file = Path.Combine(folder, date.ToString("yyyy"), date.ToString("MM"), date.ToString("dd"), "eventlog_" + date.ToString("yyyy-MM-dd") + ".txt");
-                Assert.Contains("Class.Both()", File.ReadAllText(file));
+                Assert.Contains("Class.Both()", File.ReadAllText(DayFile(folder, bothLog)));
             }
         }
 
