@@ -163,11 +163,12 @@ namespace MIROLIX.Flux
             // Null and the empty string both count as false without attempting a conversion.
             if (valueToCheck != null && valueToCheck.ToString() != String.Empty)
             {
-                // "1" (spaces allowed around it) is taken as true before Convert is tried, since
-                // Convert.ToBoolean rejects the string "1". Other values go to Convert, which
-                // accepts "true" or "false" in any case and non-zero or zero numbers. Any other
-                // text throws FormatException.
+                // "1" and "0" (spaces allowed around them) are taken as true and false before
+                // Convert is tried, since Convert.ToBoolean rejects those strings. Other values go
+                // to Convert, which accepts "true" or "false" in any case and non-zero or zero
+                // numbers. Any other text throws FormatException.
                 if (valueToCheck.ToString().Trim() == "1") return true;
+                else if (valueToCheck.ToString().Trim() == "0") return false;
                 else return Convert.ToBoolean(valueToCheck);
             }
 

@@ -304,9 +304,10 @@ namespace MIROLIX.Flux
                             while (reader.Read())
                             {
                                 // The server type name (for example "varchar" or "int") is parsed
-                                // into SqlDbType without regard to case, so it relies on SqlDbType
-                                // having a member with the same name.
-                                sqlParameter = new SqlParameter(reader[0].ToString(), (SqlDbType)Enum.Parse(typeof(SqlDbType), reader[1].ToString(), true));
+                                // into SqlDbType without regard to case; the names that SqlDbType
+                                // calls otherwise (numeric, sql_variant, table type) are mapped first.
+                                string dataType = reader[1].ToString() == "numeric" ? "Decimal" : reader[1].ToString() == "sql_variant" ? "Variant" : reader[1].ToString() == "table type" ? "Structured" : reader[1].ToString();
+                                sqlParameter = new SqlParameter(reader[0].ToString(), (SqlDbType)Enum.Parse(typeof(SqlDbType), dataType, true));
                                 // Every parameter starts as DBNull, so an unfilled slot is still
                                 // sent explicitly as NULL.
                                 sqlParameter.IsNullable = true;
@@ -332,9 +333,10 @@ namespace MIROLIX.Flux
             }
             catch (Exception ex)
             {
-                // On failure this returns null and overwrites Result with the lookup error.
+                // On failure this overwrites Result with the lookup error and rethrows it, so the
+                // calling data method reports that error.
                 this.Result = new FluxResult(GetCurrentMethod(), ex);
-                return null;
+                throw;
             }
 
             return sqlParameters;

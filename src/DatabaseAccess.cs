@@ -323,8 +323,10 @@ namespace MIROLIX.Flux
                             while (reader.Read())
                             {
                                 // The server type name is parsed into SqlDbType without regard to
-                                // case, so it depends on a SqlDbType member having the same name.
-                                sqlParameter = new SqlParameter(reader[0].ToString(), (SqlDbType)Enum.Parse(typeof(SqlDbType), reader[1].ToString(), true));
+                                // case; the names that SqlDbType calls otherwise (numeric,
+                                // sql_variant, table type) are mapped first.
+                                string dataType = reader[1].ToString() == "numeric" ? "Decimal" : reader[1].ToString() == "sql_variant" ? "Variant" : reader[1].ToString() == "table type" ? "Structured" : reader[1].ToString();
+                                sqlParameter = new SqlParameter(reader[0].ToString(), (SqlDbType)Enum.Parse(typeof(SqlDbType), dataType, true));
                                 sqlParameter.IsNullable = true;
                                 // Every parameter starts as DBNull, so slots the caller does not
                                 // fill are still sent explicitly as NULL.
@@ -350,10 +352,10 @@ namespace MIROLIX.Flux
             }
             catch (Exception ex)
             {
-                // The lookup error is recorded in Result and null is returned to the calling data
-                // method.
+                // The lookup error is recorded in Result and rethrown, so the calling data method
+                // reports it.
                 this.Result = new FluxResult(GetCurrentMethod(), ex);
-                return null;
+                throw;
             }
 
             return sqlParameters;

@@ -95,7 +95,7 @@ namespace MIROLIX.Flux
             this.IdThread = idThread;
             this.eventLogName = eventLogName;
             this.eventLogDatabaseStoredProcedure = eventLogDatabaseStoredProcedure;
-            // The 1000 is only an initial capacity and does not cap the queue's size.
+            // Holds the last 1000 entries; the write path drops the oldest beyond that.
             lastEventLog = new Queue<EventLogEntry>(1000);
 
             currentFolder = currentFolderStorage;
@@ -1124,8 +1124,8 @@ namespace MIROLIX.Flux
             objLogEntry.IdThread = idThread;
             objLogEntry.IdWorker = idWorker;
             objLogEntry.WorkerName = workerName;
-            objLogEntry.IdWorker = idWorker;
-            objLogEntry.WorkerName = workerName;
+            objLogEntry.IdProcess = idProcess;
+            objLogEntry.ProcessName = processName;
             objLogEntry.IdUser = idUser;
 
             // Keywords are flattened to "key:value" pairs joined by ";". For example, {a:1, b:x}
@@ -1314,10 +1314,13 @@ namespace MIROLIX.Flux
             finally
             {
                 // This runs in the finally block, so the entry reaches lastEventLog and
-                // OnEventLogWrited even when storage failed or Recordable is not 1. Nothing here
-                // dequeues, so the queue grows by one entry per call. The 1000 passed to its
-                // constructor is only an initial capacity and sets no upper limit.
-                this.lastEventLog.Enqueue(objLogEntry);
+                // OnEventLogWrited even when storage failed or Recordable is not 1. The queue keeps
+                // the last 1000 entries; writes from several threads take turns on it.
+                lock (this.lastEventLog)
+                {
+                    this.lastEventLog.Enqueue(objLogEntry);
+                    if (this.lastEventLog.Count > 1000) this.lastEventLog.Dequeue();
+                }
                 EventLogEventArgs ea = new EventLogEventArgs(objLogEntry);
                 // Subscribers run synchronously on the logging call's thread. An exception thrown
                 // by a handler is raised from this finally block and escapes WriteLogAsync,
@@ -1365,6 +1368,8 @@ namespace MIROLIX.Flux
         public string IdWorker { get; set; }
         public string IdThread { get; set; }
         public string WorkerName { get; set; }
+        public string IdProcess { get; set; }
+        public string ProcessName { get; set; }
         public int InstanceNumber { get; set; }
         public string ServerName { get; set; }
         public string IdUser { get; set; }

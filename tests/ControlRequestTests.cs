@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -30,10 +31,14 @@ namespace BackEnd.Tests
                     Assert.Equal("OK", (string)client.Send(WorkerRequestType.MessageToQueue, "Message", message, "QueueName", input)["ResponseCode"]);
                     Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
                     Assert.Equal("m1", Assert.Single(worker.Drain(outA)).Id);
+                    // a Forward without QueueName makes the plug-in throw
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.MessageToQueue, "Message", "{\"Id\":\"m2\",\"Body\":{\"Action\":\"Forward\"}}", "QueueName", input)["ResponseCode"]);
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "1")["ResponseCode"]);
 
                     JObject stats = client.Send(WorkerRequestType.SendStats);
                     JObject data = JObject.Parse((string)stats["Parameters"]["Data"]);
                     Assert.Equal(1, (int)data["ThreadStats"]["1"]["EndAction_Count"]);
+                    Assert.Equal(0.5m, (decimal)data["ThreadStats"]["1"]["EndAction_Health"]);
                     Assert.Equal(5, ((JArray)data["WorkerLog"]["ProcessLogEntries"]).Count);
 
                     Assert.Equal("OK", (string)client.Send(WorkerRequestType.ForceReportStats)["ResponseCode"]);
@@ -61,7 +66,10 @@ namespace BackEnd.Tests
 
                 using (WorkerClient client = new WorkerClient(worker.Port))
                 {
-                    Assert.Equal("ERROR", (string)client.SendRaw(Encoding.UTF8.GetBytes("not json++\n\t"))["ResponseCode"]);
+                    JObject notJson = client.SendRaw(Encoding.UTF8.GetBytes("not json++\n\t"));
+                    Assert.Equal("ERROR", (string)notJson["ResponseCode"]);
+                    Assert.True(notJson.ToObject<WorkerRequestResponse>().FluxResult.HasError);
+                    Assert.Equal("VOID", (string)client.SendRaw(Encoding.UTF8.GetBytes("++\n\t"))["ResponseCode"]);
                     Assert.Equal("NOTOK", (string)client.Send(WorkerRequestType.ForceExecutionThread)["ResponseCode"]);
                     Assert.Equal("ERROR", (string)client.Send(WorkerRequestType.ForceExecutionThread, "IdThread", "9")["ResponseCode"]);
                     Assert.Equal("NOTOK", (string)client.Send(WorkerRequestType.MessageToQueue, "QueueName", input)["ResponseCode"]);
@@ -118,6 +126,22 @@ namespace BackEnd.Tests
                 Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ReloadSettings)["ResponseCode"]);
                 Assert.Equal("OK", (string)worker.Request(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
                 Assert.Equal(new[] { "1" }, new List<string>(manager.ProcessThreadList.Keys).ToArray());
+
+                // a removed thread added back again
+                worker.Thread("3", null, null, null);
+                worker.WriteSettings();
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.ReloadSettings)["ResponseCode"]);
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
+                Assert.True(manager.ProcessThreadList["3"].IsLoaded);
+
+                // a new port: the worker answers there and no longer on the old one
+                int port = TestWorker.FreePort();
+                worker.WorkerSettings["Port"] = port;
+                worker.WriteSettings();
+                Assert.True(manager.CheckUpdateWorkerSettings("test"));
+                using (WorkerClient client = new WorkerClient(port))
+                    Assert.Equal("OK", (string)client.Send(WorkerRequestType.CheckOnly)["ResponseCode"]);
+                Assert.Throws<SocketException>(() => new WorkerClient(worker.Port));
             }
         }
     }

@@ -2,6 +2,8 @@ using MIROLIX.Flux;
 using MIROLIX.Flux.Configuration;
 using MIROLIX.Flux.Queues;
 using MIROLIX.Flux.Runtime;
+using Newtonsoft.Json;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -66,13 +68,27 @@ namespace BackEnd.Tests
             {
                 worker.Thread("1", null, null, null)["IsDisabled"] = true;
                 worker.Thread("2", null, null, null)["ProcessClassName"] = "BackEnd.Tests.Missing";
-                worker.Thread("3", null, null, null);
+                worker.Thread("3", null, null, null)["IsDisabled"] = "0";
+                worker.Thread("4", null, null, null)["AssemblyLocation"] = "Missing.dll";
+                worker.WorkerSettings["ReportStatusInterval"] = 0;
                 WorkerManager manager = worker.Start();
 
                 Assert.False(manager.ProcessThreadList.ContainsKey("1"));
                 Assert.False(manager.ProcessThreadList["2"].IsLoaded);
                 Assert.True(manager.ProcessThreadList["3"].IsLoaded);
+                Assert.False(manager.ProcessThreadList["4"].IsLoaded);
                 Assert.Contains(worker.Events, e => e.EventType == "Error" && e.ClassEvent == "ThreadSettings.InstanceConstructor()");
+
+                // updated settings: a thread that failed to load stays so, disabled ones are not run
+                foreach (string idThread in new[] { "2", "3", "4" })
+                    worker.Threads[idThread]["ProcessDateTime"] = "2026-06-01T00:00:00";
+                worker.Threads["3"]["IsDisabled"] = "1";
+                worker.Threads["4"]["IsDisabled"] = true;
+                Assert.Equal("ChangeSettings Status: Worker=0, Thread=2, Queue=0", (string)worker.Request(WorkerRequestType.ChangeSettings, "ThreadSettings", JsonConvert.SerializeObject(worker.Threads))["ResponseDescription"]);
+                Assert.Equal("OK", (string)worker.Request(WorkerRequestType.CheckAndApplySettings)["ResponseCode"]);
+                Assert.Equal(new[] { "2" }, manager.ProcessThreadList.Keys.ToArray());
+                Assert.False(manager.ProcessThreadList["2"].IsLoaded);
+                Assert.False(manager.ProcessLogList.ContainsKey("1"));
             }
         }
 
@@ -89,6 +105,22 @@ namespace BackEnd.Tests
             Assert.Equal(3, schedule.DailyEvery);
             Assert.Equal(1, schedule.Every);
             Assert.Equal(3000, schedule.Interval);
+        }
+
+        [Fact]
+        public void OnceAtScheduleWaitsFromWhenItStartsUntilItsTime()
+        {
+            Dictionary<string, object> settings = new TestWorker().Thread("1", null, null, null);
+            TimeSpan onceAt = DateTime.Now.TimeOfDay.Add(TimeSpan.FromHours(1));
+            settings["ScheduleFrequencyOnceAt"] = onceAt.ToString();
+            Schedule schedule = Process.GetSchedule(settings);
+
+            System.Threading.Thread.Sleep(1500);
+            double untilOnceAt = onceAt.Subtract(DateTime.Now.TimeOfDay).TotalMilliseconds;
+            schedule.Start();
+            schedule.Stop();
+
+            Assert.InRange(schedule.Interval, untilOnceAt - 1000, untilOnceAt);
         }
     }
 }

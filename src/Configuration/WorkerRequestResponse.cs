@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using MIROLIX.Flux.Result;
+using Newtonsoft.Json.Linq;
 
 namespace MIROLIX.Flux.Configuration
 {
@@ -24,9 +25,11 @@ namespace MIROLIX.Flux.Configuration
         {
             get
             {
-                // Throws KeyNotFoundException when no "FluxResult" entry exists, and the cast
-                // fails if the stored value is of another type.
-                return (FluxResult)this.Parameters["FluxResult"];
+                // Null when no "FluxResult" entry exists; a response read back from its JSON package
+                // holds the entry as a JSON object, which is turned back into a FluxResult.
+                object fluxResult;
+                this.Parameters.TryGetValue("FluxResult", out fluxResult);
+                return fluxResult is JObject ? ((JObject)fluxResult).ToObject<FluxResult>() : (FluxResult)fluxResult;
             }
         }
 

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 
 namespace MIROLIX.Flux.Result
@@ -12,6 +13,7 @@ namespace MIROLIX.Flux.Result
         {
         }
 
+        [JsonConstructor]
         public FluxResult(string methodName, Exception exception)
         {
             MethodName = methodName;

@@ -169,8 +169,9 @@ namespace MIROLIX.Flux.Runtime
         }
         #region Enviar y Recibir mensaje a queue        
         /// <summary>
-        /// Returns the queue registration result on failure, otherwise the AddMessage result; an
-        /// empty or null queue name or a null message returns the initial result untouched.
+        /// Returns the queue registration result on failure, otherwise the AddMessage result, or a
+        /// failure holding the exception AddMessage threw; an empty or null queue name or a null
+        /// message returns the initial result untouched.
         /// </summary>
         public virtual FluxResult SendToQueue(string queueName, FluxMessage flxmsg)
         {
@@ -217,6 +218,7 @@ namespace MIROLIX.Flux.Runtime
                             // An exception from AddMessage leaves the watch running; stopping it
                             // first fixes the elapsed time written to the log.
                             if (stopWatch.IsRunning) stopWatch.Stop();
+                            result = new FluxResult("SendToQueue()", ex);
                             AddLogEntry(ProcessLogEntryType.ErrorAddMessage, ex, "Time", stopWatch.ElapsedMilliseconds, "QueueName", queueName);
                             WriteLog(EventType.Error, "RunProcess().AddMessage()", ex, String.Format("Error agregando mensaje a OutputQueue: {0}", queueName), null, settings);
                         }

@@ -192,6 +192,8 @@ namespace MIROLIX.Flux.Runtime
         }
         public void Start()
         {
+            // The next run is counted from now, not from when the schedule was made or last stopped.
+            if (!_enabled) Restart();
             _timer.Change(_interval, _interval);
             _enabled = true;
         }
@@ -248,6 +250,9 @@ namespace MIROLIX.Flux.Runtime
                         }
                         else
                             _nextd = DateTime.Today;
+                        // A day that the month lacks (30 in February, 31 in April) spills into
+                        // the month after, which has it: the run is on that day of that month.
+                        if (_nextd.Day != _daynumber) _nextd = new DateTime(_nextd.Year, _nextd.Month, _daynumber);
                     }
                     else
                         _nextd = DateTime.Today;
@@ -379,6 +384,8 @@ namespace MIROLIX.Flux.Runtime
                     break;
                 case FrequencyType.Monthly:
                     _nextd = _nextd.AddMonths(_maevery);
+                    // AddMonths stops at a shorter month's last day; DayNumber comes back where the month has it.
+                    if (_nextd.Day < _daynumber && _daynumber <= DateTime.DaysInMonth(_nextd.Year, _nextd.Month)) _nextd = new DateTime(_nextd.Year, _nextd.Month, _daynumber);
                     break;
             }
         }

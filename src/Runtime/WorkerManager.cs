@@ -113,13 +113,13 @@ namespace MIROLIX.Flux.Runtime
         private void SetReportStatusInterval(long rsi)
         {
             ReportStatusInterval = rsi;
-            timerReport.Interval = rsi;
             if (rsi == 0)
             {
                 timerReport.Enabled = false;
             }
             else
             {
+                timerReport.Interval = rsi;
                 if (!timerReport.Enabled)
                     timerReport.Start();
             }
@@ -168,7 +168,7 @@ namespace MIROLIX.Flux.Runtime
                             if (tcpServer != null)
                                 cntPort = tcpServer.Port;
 
-                            if ((_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out cntPort)) && ((cntPort != 0 && _configManager.WorkerSettings[name.ToString()] == null) || (_configManager.WorkerSettings[name.ToString()] != null && _configManager.WorkerSettings[name.ToString()].ToString() != cntPort.ToString())))
+                            if ((_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out _)) && ((cntPort != 0 && _configManager.WorkerSettings[name.ToString()] == null) || (_configManager.WorkerSettings[name.ToString()] != null && _configManager.WorkerSettings[name.ToString()].ToString() != cntPort.ToString())))
                             {
                                 //Puerto
                                 if (tcpServer != null)
@@ -196,9 +196,10 @@ namespace MIROLIX.Flux.Runtime
                                 _configManager.WorkerSettings[name.ToString()] = cntSDT.ToString();
                             break;
                         case WorkerSettingsParametersName.EnviromentEvent:
-                            String _enviromentEvent = "test";
-
-                            _enviromentEvent = (_configManager.WorkerSettings[name.ToString()]).ToString();
+                            if (_configManager.WorkerSettings[name.ToString()] != null)
+                                _enviromentEvent = (_configManager.WorkerSettings[name.ToString()]).ToString();
+                            if (_eventLog != null)
+                                _eventLog.EnviromentEvent = _enviromentEvent;
                             break;
 
                         case WorkerSettingsParametersName.EventLogStorageType:
@@ -358,7 +359,7 @@ namespace MIROLIX.Flux.Runtime
             if (_configManager.WorkerSettings[WorkerSettingsParametersName.EventLogStorageType.ToString()] == null)
             {
                 _eventLogStorageType = EventLogStorageType.Database;
-                _configManager.WorkerSettings[WorkerSettingsParametersName.EventLogStorageType.ToString()] = _storageDataType;
+                _configManager.WorkerSettings[WorkerSettingsParametersName.EventLogStorageType.ToString()] = _eventLogStorageType;
             }
             else
             {
@@ -427,9 +428,8 @@ namespace MIROLIX.Flux.Runtime
         public bool Start()
         {
 
-            timerReport.Interval = ReportStatusInterval;
             timerReport.Elapsed += TimerReport_Elapsed;
-            timerReport.Start();
+            SetReportStatusInterval(ReportStatusInterval);
 
             _threadsList = new Dictionary<string, Process>();
             _threadLogsList = new Dictionary<string, ProcessLog>();
@@ -482,6 +482,7 @@ namespace MIROLIX.Flux.Runtime
 
                 _thread = new System.Threading.Thread(RunWorker);
                 _thread.Start();
+                response = true;
 
                 EventArgs ev = new EventArgs();
                 if(OnStart != null)
@@ -503,7 +504,8 @@ namespace MIROLIX.Flux.Runtime
             _eventLog.WriteLog(EventType.Trace, "ThreadSettings.Load()", null, "Lista de parámetros", null, fluxProcess.Settings);
 
             _threadsList.Add(dic["IdThread"].ToString(), fluxProcess);
-            _threadLogsList.Add(dic["IdThread"].ToString(), new ProcessLog(1000));
+            // A thread removed and added back again starts a new log.
+            _threadLogsList[dic["IdThread"].ToString()] = new ProcessLog(1000);
 
             if (fluxProcess.Settings["InputQueueName"] != null)
             {
@@ -655,6 +657,8 @@ namespace MIROLIX.Flux.Runtime
             }
             try
             {
+                if (tcpServer != null)
+                    tcpServer.StopServer();
                 if (portInput == null)
                     tcpServer = new TCPServer();
                 else
@@ -1585,20 +1589,20 @@ namespace MIROLIX.Flux.Runtime
                 totsA.Add("CountErrorsLast10", queryErrorsLast10.Count());
 
 
-                int fails_1 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorEndAction.ToString() + "_Count")).Count();
-                int success_1 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.EndAction.ToString() + "_Count")).Count();
+                int fails_1 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndAction.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_1 = totsA.Where(t => t.Key == ProcessLogEntryType.EndAction.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_2 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorAddMessage.ToString() + "_Count")).Count();
-                int success_2 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.AddMessage.ToString() + "_Count")).Count();
+                int fails_2 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorAddMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_2 = totsA.Where(t => t.Key == ProcessLogEntryType.AddMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_3 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_Count")).Count();
-                int success_3 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.DeleteMessage.ToString() + "_Count")).Count();
+                int fails_3 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_3 = totsA.Where(t => t.Key == ProcessLogEntryType.DeleteMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_4 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorGetMessage.ToString() + "_Count")).Count();
-                int success_4 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.GetMessage.ToString() + "_Count")).Count();
+                int fails_4 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorGetMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_4 = totsA.Where(t => t.Key == ProcessLogEntryType.GetMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_5 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorEndExecution.ToString() + "_Count")).Count();
-                int success_5 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.EndExecution.ToString() + "_Count")).Count();
+                int fails_5 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndExecution.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_5 = totsA.Where(t => t.Key == ProcessLogEntryType.EndExecution.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
                 int sum1 = fails_1 + success_1;
                 int sum2 = fails_2 + success_2;
@@ -1606,36 +1610,36 @@ namespace MIROLIX.Flux.Runtime
                 int sum4 = fails_4 + success_4;
                 int sum5 = fails_5 + success_5;
                 if (sum2 != 0)
-                    totsA.Add(ProcessLogEntryType.AddMessage.ToString() + "_Health", Convert.ToDecimal(success_2 / sum2));
+                    totsA.Add(ProcessLogEntryType.AddMessage.ToString() + "_Health", Convert.ToDecimal(success_2) / sum2);
                 if (sum1 != 0)
-                    totsA.Add(ProcessLogEntryType.EndAction.ToString() + "_Health", Convert.ToDecimal(success_1 / sum1));
+                    totsA.Add(ProcessLogEntryType.EndAction.ToString() + "_Health", Convert.ToDecimal(success_1) / sum1);
                 if (sum3 != 0)
-                    totsA.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_Health", Convert.ToDecimal(success_3 / sum3));
+                    totsA.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_Health", Convert.ToDecimal(success_3) / sum3);
                 if (sum4 != 0)
-                    totsA.Add(ProcessLogEntryType.GetMessage.ToString() + "_Health", Convert.ToDecimal(success_4 / sum4));
+                    totsA.Add(ProcessLogEntryType.GetMessage.ToString() + "_Health", Convert.ToDecimal(success_4) / sum4);
                 if (sum5 != 0)
-                    totsA.Add(ProcessLogEntryType.EndExecution.ToString() + "_Health", Convert.ToDecimal(success_5 / sum5));
+                    totsA.Add(ProcessLogEntryType.EndExecution.ToString() + "_Health", Convert.ToDecimal(success_5) / sum5);
 
 
                 int r = sum1 + sum2 + sum3 + sum4 + sum5;
                 int t_all = success_1 + success_2 + success_3 + success_4 + success_5;
                 if (r != 0)
-                    totsA.Add("Health", Convert.ToDecimal(t_all / r));
+                    totsA.Add("Health", Convert.ToDecimal(t_all) / r);
 
-                int fails_1_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorEndAction.ToString() + "_CountLast10")).Count();
-                int success_1_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.EndAction.ToString() + "_CountLast10")).Count();
+                int fails_1_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndAction.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_1_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.EndAction.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_2_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorAddMessage.ToString() + "_CountLast10")).Count();
-                int success_2_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.AddMessage.ToString() + "_CountLast10")).Count();
+                int fails_2_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorAddMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_2_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.AddMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_3_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_CountLast10")).Count();
-                int success_3_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.DeleteMessage.ToString() + "_CountLast10")).Count();
+                int fails_3_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_3_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.DeleteMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_4_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorGetMessage.ToString() + "_CountLast10")).Count();
-                int success_4_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.GetMessage.ToString() + "_CountLast10")).Count();
+                int fails_4_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorGetMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_4_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.GetMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_5_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.ErrorEndExecution.ToString() + "_CountLast10")).Count();
-                int success_5_last10 = totsA.Where(t => t.Key.Contains(ProcessLogEntryType.EndExecution.ToString() + "_CountLast10")).Count();
+                int fails_5_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndExecution.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_5_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.EndExecution.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
                 int sum1_last10 = fails_1_last10 + success_1_last10;
                 int sum2_last10 = fails_2_last10 + success_2_last10;
@@ -1644,21 +1648,21 @@ namespace MIROLIX.Flux.Runtime
                 int sum5_last10 = fails_5_last10 + success_5_last10;
 
                 if (sum2_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.AddMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_2_last10 / sum2_last10));
+                    totsA.Add(ProcessLogEntryType.AddMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_2_last10) / sum2_last10);
                 if (sum1_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.EndAction.ToString() + "_HealthLast10", Convert.ToDecimal(success_1_last10 / sum1_last10));
+                    totsA.Add(ProcessLogEntryType.EndAction.ToString() + "_HealthLast10", Convert.ToDecimal(success_1_last10) / sum1_last10);
                 if (sum3_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_3_last10 / sum3_last10));
+                    totsA.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_3_last10) / sum3_last10);
                 if (sum4_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.GetMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_4_last10 / sum4_last10));
+                    totsA.Add(ProcessLogEntryType.GetMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_4_last10) / sum4_last10);
                 if (sum5_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.EndExecution.ToString() + "_HealthLast10", Convert.ToDecimal(success_5_last10 / sum5_last10));
+                    totsA.Add(ProcessLogEntryType.EndExecution.ToString() + "_HealthLast10", Convert.ToDecimal(success_5_last10) / sum5_last10);
 
 
                 int r_last10 = sum1_last10 + sum2_last10 + sum3_last10 + sum4_last10 + sum5_last10;
                 int t_last10 = success_1_last10 + success_2_last10 + success_3_last10 + success_4_last10 + success_5_last10;
                 if (r_last10 != 0)
-                    totsA.Add("HealthLast10", Convert.ToDecimal(t_last10 / r_last10));
+                    totsA.Add("HealthLast10", Convert.ToDecimal(t_last10) / r_last10);
             }
         }
 
@@ -1667,6 +1671,7 @@ namespace MIROLIX.Flux.Runtime
         /// </summary>
         public bool Stop()
         {
+            timerReport.Stop();
             if (tcpServer != null)
             {
                 tcpServer.StopServer();
@@ -1788,7 +1793,8 @@ namespace MIROLIX.Flux.Runtime
                                         _eventLog.WriteLog(EventType.Trace, "CheckThreadSettings.Load()", null, "Lista de parámetros", null, proc.Value.Settings);
 
                                         proc.Value.IsLoaded = false;
-                                        proc.Value.IsLoaded = true;
+                                        // A process whose instance could not be created stays not loaded.
+                                        proc.Value.IsLoaded = proc.Value.Instance != null;
 
                                         if (proc.Value.Settings["InputQueueName"] != null)
                                         {
@@ -1851,26 +1857,31 @@ namespace MIROLIX.Flux.Runtime
                                         }
 
                                         Schedule schedule = Process.GetSchedule(proc.Value.Settings);
-                                        proc.Value.Schedule.DailyEvery = schedule.DailyEvery;
-                                        proc.Value.Schedule.DailyFrequency = schedule.DailyFrequency;
-                                        proc.Value.Schedule.DayNumber = schedule.DayNumber;
-                                        proc.Value.Schedule.EndDate = schedule.EndDate;
-                                        proc.Value.Schedule.EndingAt = schedule.EndingAt;
-                                        proc.Value.Schedule.Every = schedule.Every;
-                                        proc.Value.Schedule.Frequency = schedule.Frequency;
-                                        proc.Value.Schedule.Id = schedule.Id;
-                                        proc.Value.Schedule.Index = schedule.Index;
-                                        proc.Value.Schedule.OnceAt = schedule.OnceAt;
-                                        proc.Value.Schedule.StartDate = schedule.StartDate;
-                                        proc.Value.Schedule.StartingAt = schedule.StartingAt;
-                                        proc.Value.Schedule.Restart();
+                                        // A process that failed to load has no schedule to update.
+                                        if (proc.Value.Schedule != null)
+                                        {
+                                            proc.Value.Schedule.DailyEvery = schedule.DailyEvery;
+                                            proc.Value.Schedule.DailyFrequency = schedule.DailyFrequency;
+                                            proc.Value.Schedule.DayNumber = schedule.DayNumber;
+                                            proc.Value.Schedule.EndDate = schedule.EndDate;
+                                            proc.Value.Schedule.EndingAt = schedule.EndingAt;
+                                            proc.Value.Schedule.Every = schedule.Every;
+                                            proc.Value.Schedule.Frequency = schedule.Frequency;
+                                            proc.Value.Schedule.Id = schedule.Id;
+                                            proc.Value.Schedule.Index = schedule.Index;
+                                            proc.Value.Schedule.OnceAt = schedule.OnceAt;
+                                            proc.Value.Schedule.StartDate = schedule.StartDate;
+                                            proc.Value.Schedule.StartingAt = schedule.StartingAt;
+                                            proc.Value.Schedule.Restart();
+                                        }
 
                                         AddProcessLogEntry(ProcessLogEntry.NewEntry(proc.Value.Settings["IdThread"].ToString(), ProcessLogEntryType.Restart));
                                         AddProcessLogEntry(ProcessLogEntry.NewEntry(proc.Value.Settings["IdThread"].ToString(), ProcessLogEntryType.Ready));
                                     }
                                 }
                             }
-                            if (setAsNew)
+                            // As in Start(), a disabled thread is not loaded.
+                            if (setAsNew && tempCurrentProcess.ContainsKey("IsDisabled") && !Core.ToBoolean(tempCurrentProcess["IsDisabled"]))
                             {
                                 //Proceso fue leido, pero no está en el diccionario de ejecución
                                 Process currentProcess = null;
@@ -1909,7 +1920,9 @@ namespace MIROLIX.Flux.Runtime
                                 tempCurrentProcessToRemove = new Dictionary<string, object>(dic.Value);
 
 
-                                if (tempCurrentProcessToRemove["IdThread"].ToString() == _threadsList.ElementAt(i).Value.Settings["IdThread"].ToString())
+                                // A thread now disabled is stopped as a removed one.
+                                if (tempCurrentProcessToRemove["IdThread"].ToString() == _threadsList.ElementAt(i).Value.Settings["IdThread"].ToString()
+                                    && tempCurrentProcessToRemove.ContainsKey("IsDisabled") && !Core.ToBoolean(tempCurrentProcessToRemove["IsDisabled"]))
                                 {
                                     stillExist = true;
                                 }
@@ -1923,7 +1936,7 @@ namespace MIROLIX.Flux.Runtime
                                 string idThread = _threadsList.ElementAt(i).Value.Settings["IdThread"].ToString();
 
                                 _threadsList.ElementAt(i).Value.IsLoaded = false;
-                                _threadsList.ElementAt(i).Value.Schedule.Stop();
+                                _threadsList.ElementAt(i).Value.Schedule?.Stop();
                                 _threadsList.ElementAt(i).Value.Instance = null;
                                 _threadsList.Remove(idThread);
                                 
