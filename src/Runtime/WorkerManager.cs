@@ -109,17 +109,17 @@ namespace MIROLIX.Flux.Runtime
         /// <summary>
         /// Actualiza el intervalo de tiempo entre cada envío de estadísticas a los repositorios correspondientes y la frecuencia de actualización de las configuraciones
         /// </summary>
-        /// <param name="rsi"></param>
-        private void SetReportStatusInterval(long rsi)
+        /// <param name="interval"></param>
+        private void SetReportStatusInterval(long interval)
         {
-            ReportStatusInterval = rsi;
-            if (rsi == 0)
+            ReportStatusInterval = interval;
+            if (interval == 0)
             {
                 timerReport.Enabled = false;
             }
             else
             {
-                timerReport.Interval = rsi;
+                timerReport.Interval = interval;
                 if (!timerReport.Enabled)
                     timerReport.Start();
             }
@@ -129,7 +129,7 @@ namespace MIROLIX.Flux.Runtime
         /// Establecer las configuraciones del WokerManager que hayan sido cargadas previamente en _configManager.
         /// <para>usar _configManager.WorkerSettings para modificar la configuración y después llamar a este método para aplicar.</para>
         /// </summary>
-        new public void SetWorkerSettings()
+        public void SetWorkerSettings()
         {
             var names = Enum.GetValues(typeof(WorkerSettingsParametersName)).Cast<WorkerSettingsParametersName>();
 
@@ -149,14 +149,14 @@ namespace MIROLIX.Flux.Runtime
                             break;
 
                         case WorkerSettingsParametersName.IP:
-                            string strIP = null;
+                            string currentIP = null;
                             if (tcpServer != null)
-                                strIP = tcpServer.IP;
+                                currentIP = tcpServer.IP;
 
-                            if (strIP != null &&
+                            if (currentIP != null &&
                                 _configManager.WorkerSettings[name.ToString()] != null
                                 &&
-                                _configManager.WorkerSettings[name.ToString()].ToString() != strIP)
+                                _configManager.WorkerSettings[name.ToString()].ToString() != currentIP)
                             {
                                 //IP
                                 if (tcpServer != null)
@@ -164,11 +164,11 @@ namespace MIROLIX.Flux.Runtime
                             }
                             break;
                         case WorkerSettingsParametersName.Port:
-                            int cntPort = 0;
+                            int currentPort = 0;
                             if (tcpServer != null)
-                                cntPort = tcpServer.Port;
+                                currentPort = tcpServer.Port;
 
-                            if ((_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out _)) && ((cntPort != 0 && _configManager.WorkerSettings[name.ToString()] == null) || (_configManager.WorkerSettings[name.ToString()] != null && _configManager.WorkerSettings[name.ToString()].ToString() != cntPort.ToString())))
+                            if ((_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out _)) && ((currentPort != 0 && _configManager.WorkerSettings[name.ToString()] == null) || (_configManager.WorkerSettings[name.ToString()] != null && _configManager.WorkerSettings[name.ToString()].ToString() != currentPort.ToString())))
                             {
                                 //Puerto
                                 if (tcpServer != null)
@@ -176,24 +176,24 @@ namespace MIROLIX.Flux.Runtime
                             }
                             break;
                         case WorkerSettingsParametersName.ProcessLogListCapacity:
-                            int cntPLLC = 1000;
-                            if (_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out cntPLLC))
+                            int capacity = 1000;
+                            if (_configManager.WorkerSettings[name.ToString()] != null && int.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out capacity))
                             {
-                                _configManager.WorkerSettings[name.ToString()] = cntPLLC;
-                                _workerProcessLogListCapacity = cntPLLC;
+                                _configManager.WorkerSettings[name.ToString()] = capacity;
+                                _workerProcessLogListCapacity = capacity;
                             }
                             break;
                         case WorkerSettingsParametersName.ReportStatusInterval:
-                            long cntRSI = 0;
-                            if (_configManager.WorkerSettings[name.ToString()] != null && long.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out cntRSI))
+                            long interval = 0;
+                            if (_configManager.WorkerSettings[name.ToString()] != null && long.TryParse(_configManager.WorkerSettings[name.ToString()].ToString(), out interval))
                             {
-                                SetReportStatusInterval(cntRSI);
+                                SetReportStatusInterval(interval);
                             }
                             break;
                         case WorkerSettingsParametersName.StorageDataType:
-                            StorageDataType cntSDT = StorageDataType.xml;
-                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<StorageDataType>(_configManager.WorkerSettings[name.ToString()].ToString(), out cntSDT))
-                                _configManager.WorkerSettings[name.ToString()] = cntSDT.ToString();
+                            StorageDataType storageDataType = StorageDataType.xml;
+                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<StorageDataType>(_configManager.WorkerSettings[name.ToString()].ToString(), out storageDataType))
+                                _configManager.WorkerSettings[name.ToString()] = storageDataType.ToString();
                             break;
                         case WorkerSettingsParametersName.EnviromentEvent:
                             if (_configManager.WorkerSettings[name.ToString()] != null)
@@ -203,27 +203,25 @@ namespace MIROLIX.Flux.Runtime
                             break;
 
                         case WorkerSettingsParametersName.EventLogStorageType:
-                            EventLogStorageType cntELST = EventLogStorageType.Database;
-                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<EventLogStorageType>(_configManager.WorkerSettings[name.ToString()].ToString(), out cntELST))
-                                _configManager.WorkerSettings[name.ToString()] = cntELST.ToString();
+                            EventLogStorageType eventLogStorageType = EventLogStorageType.Database;
+                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<EventLogStorageType>(_configManager.WorkerSettings[name.ToString()].ToString(), out eventLogStorageType))
+                                _configManager.WorkerSettings[name.ToString()] = eventLogStorageType.ToString();
                             break;
                         case WorkerSettingsParametersName.SolutionName:
-                            string cntSN = null;
                             if (_configManager.WorkerSettings[name.ToString()] != null)
                             {
-                                cntSN = _configManager.WorkerSettings[name.ToString()].ToString();
-                                _solutionName = cntSN;
+                                _solutionName = _configManager.WorkerSettings[name.ToString()].ToString();
                             }
                             break;
                         case WorkerSettingsParametersName.SettingsSourceMode:
-                            WorkerSettingsSourceMode cntSSM = WorkerSettingsSourceMode.Database;
-                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<WorkerSettingsSourceMode>(_configManager.WorkerSettings[name.ToString()].ToString(), out cntSSM))
-                                _configManager.WorkerSettings[name.ToString()] = cntSSM.ToString();
+                            WorkerSettingsSourceMode sourceMode = WorkerSettingsSourceMode.Database;
+                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<WorkerSettingsSourceMode>(_configManager.WorkerSettings[name.ToString()].ToString(), out sourceMode))
+                                _configManager.WorkerSettings[name.ToString()] = sourceMode.ToString();
                             break;
                         case WorkerSettingsParametersName.StatsReportMode:
-                            WorkerStatsReportMode cntSRM = WorkerStatsReportMode.Database;
-                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<WorkerStatsReportMode>(_configManager.WorkerSettings[name.ToString()].ToString(), out cntSRM))
-                                _configManager.WorkerSettings[name.ToString()] = cntSRM.ToString();
+                            WorkerStatsReportMode reportMode = WorkerStatsReportMode.Database;
+                            if (_configManager.WorkerSettings[name.ToString()] != null && Enum.TryParse<WorkerStatsReportMode>(_configManager.WorkerSettings[name.ToString()].ToString(), out reportMode))
+                                _configManager.WorkerSettings[name.ToString()] = reportMode.ToString();
                             break;
                     }
                 }
@@ -242,7 +240,6 @@ namespace MIROLIX.Flux.Runtime
             IQueueManager queueMng,
             IConfigManager cnfgManager)
         {
-            this.WorkerMode = WorkerMode.Unknown;
             this.WorkerMode = workerMode;
             _instanceNumber = instanceNumber;
             _workerId = workerId;
@@ -321,7 +318,7 @@ namespace MIROLIX.Flux.Runtime
         /// <summary>
         /// Tipo del Worker: <para>Windows: Individual o Servicio de Windows</para><para>WeB   : Sobre Azure</para><para>Cloud: Sobre AWS</para>
         /// </summary>
-        new public WorkerMode WorkerMode { get; set; }
+        public WorkerMode WorkerMode { get; set; }
 
         /// <summary>
         /// Número de instancia para el Worker, esto es importante cuando se ejecuten muchos Workers, el valor que le asignemos a este valor se colocará en los logs de manera que podamos terner la información ordenada
@@ -333,8 +330,6 @@ namespace MIROLIX.Flux.Runtime
         private string _workerName { get; set; }
         private string _serverName { get; set; }
         private string _solutionName { get; set; }
-
-        private bool _eventLogRecordable;
 
         #endregion
 
@@ -1125,52 +1120,52 @@ namespace MIROLIX.Flux.Runtime
         /// <param name="e"></param>
         protected virtual void OnScheduleElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            Process pross = _threadsList[((Schedule)sender).Id];
+            Process process = _threadsList[((Schedule)sender).Id];
 
-            ExecutionSchedule(pross);
+            ExecutionSchedule(process);
 
         }
 
-        protected bool ExecutionSchedule(Process pross)
+        protected bool ExecutionSchedule(Process process)
         {
             bool response = false;
 
             //**Se verifica que tengamos una instancia cargada
-            if (!pross.IsLoaded)
+            if (!process.IsLoaded)
             {
-                _eventLog.WriteLog(EventType.Warn, "OnScheduleElapsed()", null, "Proceso no cargado", null, pross.Settings);
+                _eventLog.WriteLog(EventType.Warn, "OnScheduleElapsed()", null, "Proceso no cargado", null, process.Settings);
                 return response;
             }
             //**Se verifica que no hubiera ya un proceso en ejecución
-            if (pross.Executing)
+            if (process.Executing)
             {
-                AddProcessLogEntry(ProcessLogEntry.NewEntry(pross.Settings["IdThread"].ToString(), ProcessLogEntryType.Busy));
-                _eventLog.WriteLog(EventType.Trace, "OnScheduleElapsed()", null, "Proceso ocupado", null, pross.Settings);
+                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.Busy));
+                _eventLog.WriteLog(EventType.Trace, "OnScheduleElapsed()", null, "Proceso ocupado", null, process.Settings);
                 return response;
             }
 
             Stopwatch sw = null;
             try
             {
-                pross.Executing = true;
+                process.Executing = true;
 
                 sw = Stopwatch.StartNew();
-                AddProcessLogEntry(ProcessLogEntry.NewEntry(pross.Settings["IdThread"].ToString(), ProcessLogEntryType.StartExecution));
-                RunProcess(pross);
+                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.StartExecution));
+                RunProcess(process);
                 sw.Stop();
-                AddProcessLogEntry(ProcessLogEntry.NewEntry(pross.Settings["IdThread"].ToString(), ProcessLogEntryType.EndExecution, "Time", sw.ElapsedMilliseconds));
+                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.EndExecution, "Time", sw.ElapsedMilliseconds));
                 response = true;
             }
             catch (Exception ex)
             {
                 if (sw.IsRunning) sw.Stop();
-                AddProcessLogEntry(ProcessLogEntry.NewEntry(pross.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorEndExecution, ex, "Time", sw.ElapsedMilliseconds));
-                _eventLog.WriteLog(EventType.Error, "OnScheduleElapsed()", ex, "Error en la ejecución del Process Thread. Se incluye Settings del proceso", null, pross.Settings);
+                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorEndExecution, ex, "Time", sw.ElapsedMilliseconds));
+                _eventLog.WriteLog(EventType.Error, "OnScheduleElapsed()", ex, "Error en la ejecución del Process Thread. Se incluye Settings del proceso", null, process.Settings);
             }
             finally
             {
-                AddProcessLogEntry(ProcessLogEntry.NewEntry(pross.Settings["IdThread"].ToString(), ProcessLogEntryType.Ready));
-                pross.Executing = false;
+                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.Ready));
+                process.Executing = false;
             }
 
             return response;
@@ -1180,9 +1175,9 @@ namespace MIROLIX.Flux.Runtime
         /// Ejecuta el Proceso iniciando con la cola del InputQueueName,leyendo los mensajes,eliminándolos una vez exitoso su procesamiento o llevándolos a ErrorQueueName,
         /// luego leyendo OutputConditions para llvarlos a las colas correspondientes.
         /// </summary>
-        /// <param name="procss"></param>
+        /// <param name="process"></param>
         /// <returns></returns>
-        protected bool RunProcess(Process procss)
+        protected bool RunProcess(Process process)
         {
             try
             {
@@ -1192,13 +1187,13 @@ namespace MIROLIX.Flux.Runtime
                 bool exit = true;
                 //**Se verifican las condiciones del proceso leyendo los settings
 
-                if (procss.Settings["InputQueueName"] != null)
+                if (process.Settings["InputQueueName"] != null)
                 {
-                    iqName = procss.Settings["InputQueueName"].ToString();
+                    iqName = process.Settings["InputQueueName"].ToString();
                 }
-                if (procss.Settings["ErrorQueueName"] != null)
+                if (process.Settings["ErrorQueueName"] != null)
                 {
-                    eqName = procss.Settings["ErrorQueueName"].ToString();
+                    eqName = process.Settings["ErrorQueueName"].ToString();
                 }
 
                 FluxMessage msg = null;
@@ -1214,18 +1209,18 @@ namespace MIROLIX.Flux.Runtime
                         sw.Stop();
                         if (msg == null)
                         {
-                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.NoMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.NoMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
                         }
                         else
                         {
-                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.GetMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.GetMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
                         }
                     }
                     catch (Exception ex)
                     {
                         if (sw.IsRunning) sw.Stop();
-                        AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorGetMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
-                        _eventLog.WriteLog(EventType.Error, "RunProcess().GetMessage()", ex, string.Format("Error consiguiendo mensaje desde InputQueue: {0}", iqName), null, procss.Settings);
+                        AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorGetMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                        _eventLog.WriteLog(EventType.Error, "RunProcess().GetMessage()", ex, string.Format("Error consiguiendo mensaje desde InputQueue: {0}", iqName), null, process.Settings);
                     }
                 }
 
@@ -1239,7 +1234,7 @@ namespace MIROLIX.Flux.Runtime
                         prevReceipt = msg.PopReceipt;
                     }
 
-                    if (procss.Instance != null && procss.IsLoaded && (msg != null || iqName == null))
+                    if (process.Instance != null && process.IsLoaded && (msg != null || iqName == null))
                     {
                         //**Se ejecuta el proceso del usuario
                         try
@@ -1247,17 +1242,17 @@ namespace MIROLIX.Flux.Runtime
                             sw.Reset();
                             sw.Start();
 
-                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.StartAction));
-                            exit = ((ProcessThread)procss.Instance).ProcessAction(ref msg);
+                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.StartAction));
+                            exit = ((ProcessThread)process.Instance).ProcessAction(ref msg);
                             sw.Stop();
-                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.EndAction, "Time", sw.ElapsedMilliseconds));
+                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.EndAction, "Time", sw.ElapsedMilliseconds));
                         }
                         catch (Exception ex)
                         {
                             if (sw.IsRunning) sw.Stop();
-                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorEndAction, ex, "Time", sw.ElapsedMilliseconds));
+                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorEndAction, ex, "Time", sw.ElapsedMilliseconds));
                             exit = false;
-                            _eventLog.WriteLog(EventType.Error, "RunProcess().ProcessAction()", ex, "Error ejecutando ProcessAction", null, procss.Settings);
+                            _eventLog.WriteLog(EventType.Error, "RunProcess().ProcessAction()", ex, "Error ejecutando ProcessAction", null, process.Settings);
                         }
                     }
 
@@ -1272,27 +1267,27 @@ namespace MIROLIX.Flux.Runtime
                                 sw.Start();
                                 queueResult = _queueManager.Queues[iqName].DeleteMessage(prevPreId, prevReceipt);
                                 sw.Stop();
-                                AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.DeleteMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.DeleteMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
                                 if (queueResult.HasError)
                                 {
-                                    _eventLog.WriteLog(EventType.Error, "RunProcess().DeleteMessage()", queueResult.Exception, string.Format("Error eliminando mensaje en InputQueue: {0}", iqName), null, procss.Settings);
+                                    _eventLog.WriteLog(EventType.Error, "RunProcess().DeleteMessage()", queueResult.Exception, string.Format("Error eliminando mensaje en InputQueue: {0}", iqName), null, process.Settings);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 if (sw.IsRunning) sw.Stop();
-                                AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorDeleteMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
-                                _eventLog.WriteLog(EventType.Error, "RunProcess().DeleteMessage()", ex, string.Format("Error eliminando mensaje en InputQueue: {0}", iqName), null, procss.Settings);
+                                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorDeleteMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                                _eventLog.WriteLog(EventType.Error, "RunProcess().DeleteMessage()", ex, string.Format("Error eliminando mensaje en InputQueue: {0}", iqName), null, process.Settings);
                             }
                         }
 
                         //**OutputConditions
-                        if (procss.Settings.ContainsKey("OutputConditions")
-                            && procss.Settings["OutputConditions"] != null
+                        if (process.Settings.ContainsKey("OutputConditions")
+                            && process.Settings["OutputConditions"] != null
                             && msg != null)
                         {
                             string addToQueueName = null;
-                            List<KeyValuePair<string, List<OutputCondition>>> outputConditions = (List<KeyValuePair<string, List<OutputCondition>>>)procss.Settings["OutputConditions"];
+                            List<KeyValuePair<string, List<OutputCondition>>> outputConditions = (List<KeyValuePair<string, List<OutputCondition>>>)process.Settings["OutputConditions"];
                             foreach (KeyValuePair<string, List<OutputCondition>> keyVal in outputConditions)
                             {
                                 addToQueueName = null;
@@ -1309,12 +1304,12 @@ namespace MIROLIX.Flux.Runtime
                                         {
                                             if (keyVal.Value != null)
                                             {
-                                                foreach (OutputCondition odition in keyVal.Value)
+                                                foreach (OutputCondition condition in keyVal.Value)
                                                 {
-                                                    if (((Dictionary<string, object>)(msg.Body)).ContainsKey(odition.PropertyName))
+                                                    if (((Dictionary<string, object>)(msg.Body)).ContainsKey(condition.PropertyName))
                                                     {
                                                         //evaluar si el valor de la propiedad es igual al EqualValue, en cuyo caso va a agregar ese mensaje a la cola correspondiente
-                                                        if (odition.EqualValue == null || Convert.ToString(((Dictionary<string, object>)(msg.Body))[odition.PropertyName]) == Convert.ToString(odition.EqualValue))
+                                                        if (condition.EqualValue == null || Convert.ToString(((Dictionary<string, object>)(msg.Body))[condition.PropertyName]) == Convert.ToString(condition.EqualValue))
                                                         {
                                                             addToQueueName = keyVal.Key;
                                                             break;
@@ -1329,12 +1324,12 @@ namespace MIROLIX.Flux.Runtime
                                         }
                                         else
                                         {
-                                            _eventLog.WriteLog(EventType.Error, "RunProcess().CheckingConditions()", string.Format("El mensaje ID: {0} proveniente del proceso {1} no contiene una colección de propiedades para evaluar su condición.", msg.Id, procss.Settings["IdThread"].ToString()));
+                                            _eventLog.WriteLog(EventType.Error, "RunProcess().CheckingConditions()", string.Format("El mensaje ID: {0} proveniente del proceso {1} no contiene una colección de propiedades para evaluar su condición.", msg.Id, process.Settings["IdThread"].ToString()));
                                         }
                                     }
                                     catch (Exception ex)
                                     {
-                                        _eventLog.WriteLog(EventType.Error, "RunProcess().CheckingConditions()", ex, string.Format("Error instanciando condiciones de salida en OutputQueue: {0}", keyVal.Key), null, procss.Settings);
+                                        _eventLog.WriteLog(EventType.Error, "RunProcess().CheckingConditions()", ex, string.Format("Error instanciando condiciones de salida en OutputQueue: {0}", keyVal.Key), null, process.Settings);
                                     }
                                 }
                                 if (addToQueueName != null)
@@ -1348,17 +1343,17 @@ namespace MIROLIX.Flux.Runtime
                                             sw.Start();
                                             queueResult = _queueManager.Queues[addToQueueName].AddMessage(msg);
                                             sw.Stop();
-                                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.AddMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", addToQueueName));
+                                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.AddMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", addToQueueName));
                                             if (queueResult.HasError)
                                             {
-                                                _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", queueResult.Exception, string.Format("Error agregando mensaje a OutputQueue: {0}", addToQueueName), null, procss.Settings);
+                                                _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", queueResult.Exception, string.Format("Error agregando mensaje a OutputQueue: {0}", addToQueueName), null, process.Settings);
                                             }
                                         }
                                         catch (Exception ex)
                                         {
                                             if (sw.IsRunning) sw.Stop();
-                                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorAddMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", addToQueueName));
-                                            _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", ex, string.Format("Error agregando mensaje a OutputQueue: {0}", addToQueueName), null, procss.Settings);
+                                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorAddMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", addToQueueName));
+                                            _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", ex, string.Format("Error agregando mensaje a OutputQueue: {0}", addToQueueName), null, process.Settings);
                                         }
                                     }
                                 }
@@ -1375,17 +1370,17 @@ namespace MIROLIX.Flux.Runtime
                                 sw.Start();
                                 queueResult = _queueManager.Queues[eqName].AddMessage(msg);
                                 sw.Stop();
-                                AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.AddMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", eqName));
+                                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.AddMessage, queueResult.Exception, "Time", sw.ElapsedMilliseconds, "QueueName", eqName));
                                 if (queueResult.HasError)
                                 {
-                                    _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", queueResult.Exception, string.Format("Error agregando mensaje a ErrorQueue: {0}", eqName), null, procss.Settings);
+                                    _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", queueResult.Exception, string.Format("Error agregando mensaje a ErrorQueue: {0}", eqName), null, process.Settings);
                                 }
                             }
                             catch (Exception ex)
                             {
                                 if (sw.IsRunning) sw.Stop();
-                                AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorAddMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", eqName));
-                                _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", ex, string.Format("Error agregando mensaje a ErrorQueue: {0}", eqName), null, procss.Settings);
+                                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorAddMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", eqName));
+                                _eventLog.WriteLog(EventType.Error, "RunProcess().AddMessage()", ex, string.Format("Error agregando mensaje a ErrorQueue: {0}", eqName), null, process.Settings);
                             }
                         }
                     }
@@ -1412,25 +1407,25 @@ namespace MIROLIX.Flux.Runtime
 
                             if (msg == null)
                             {
-                                AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.NoMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.NoMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
                             }
                             else
                             {
-                                AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.GetMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                                AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.GetMessage, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
                             }
                         }
                         catch (Exception ex)
                         {
                             if (sw.IsRunning) sw.Stop();
-                            AddProcessLogEntry(ProcessLogEntry.NewEntry(procss.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorGetMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
-                            _eventLog.WriteLog(EventType.Error, "RunProcess().GetMessage2()", ex, string.Format("Error consiguiendo mensaje desde InputQueue: {0}", iqName), null, procss.Settings);
+                            AddProcessLogEntry(ProcessLogEntry.NewEntry(process.Settings["IdThread"].ToString(), ProcessLogEntryType.ErrorGetMessage, ex, "Time", sw.ElapsedMilliseconds, "QueueName", iqName));
+                            _eventLog.WriteLog(EventType.Error, "RunProcess().GetMessage2()", ex, string.Format("Error consiguiendo mensaje desde InputQueue: {0}", iqName), null, process.Settings);
                         }
                     }
                 } while (msg != null);
             }
             catch (Exception ex)
             {
-                _eventLog.WriteLog(EventType.Error, "RunProcess()", ex, "Error en la ejecución del Process. Se incluye Settings del proceso", null, procss.Settings);
+                _eventLog.WriteLog(EventType.Error, "RunProcess()", ex, "Error en la ejecución del Process. Se incluye Settings del proceso", null, process.Settings);
                 throw new Exception("Error en la ejecución del hilo de Proceso", ex);
             }
             return (true);
@@ -1536,7 +1531,7 @@ namespace MIROLIX.Flux.Runtime
             return toReturn;
         }
 
-        private void CalculateAverages(ref Dictionary<string, object> totsA, IReadOnlyList<ProcessLogEntry> processLogEntries)
+        private void CalculateAverages(ref Dictionary<string, object> totals, IReadOnlyList<ProcessLogEntry> processLogEntries)
         {
             var processTypeList = Enum.GetValues(typeof(ProcessLogEntryType)).Cast<ProcessLogEntryType>();
 
@@ -1554,55 +1549,55 @@ namespace MIROLIX.Flux.Runtime
                 if (cnt != 0)
                 {
 
-                    totsA.Add(plt.ToString() + "_Count", cnt);
-                    totsA.Add(plt.ToString() + "_CountLast10", avgQuery.Count());
+                    totals.Add(plt.ToString() + "_Count", cnt);
+                    totals.Add(plt.ToString() + "_CountLast10", avgQuery.Count());
 
                     double? avgTime = cntQuery.Where(t => t.Properties.ContainsKey("Time")).Select(t => (long?)t.Properties["Time"]).Average();
                     if (avgTime.HasValue)
                     {
                         avg = avgTime.Value;
-                        totsA.Add(plt.ToString() + "_AvgTime", avg);
+                        totals.Add(plt.ToString() + "_AvgTime", avg);
 
                         avg = cntQuery.Reverse().Take(10).Where(t => t.Properties.ContainsKey("Time")).Select(t => (long?)t.Properties["Time"]).Average() ?? 0;
-                        totsA.Add(plt.ToString() + "_AvgTimeLast10", avg);
+                        totals.Add(plt.ToString() + "_AvgTimeLast10", avg);
                     }
 
                 }
             }
         }
 
-        private void CalculateHealth(ref Dictionary<string, object> totsA, IReadOnlyList<ProcessLogEntry> prossLogEntries)
+        private void CalculateHealth(ref Dictionary<string, object> totals, IReadOnlyList<ProcessLogEntry> processLogEntries)
         {
-            if (prossLogEntries != null)
+            if (processLogEntries != null)
             {
 
 
-                List<ProcessLogEntry> _prossLogEntriesCurrentIndex = new List<ProcessLogEntry>(prossLogEntries);
+                List<ProcessLogEntry> entries = new List<ProcessLogEntry>(processLogEntries);
 
-                totsA.Add("Count", _prossLogEntriesCurrentIndex.Count());
+                totals.Add("Count", entries.Count());
 
-                var queryErrors = _prossLogEntriesCurrentIndex.Where(k => k != null && k.HasError);
-                totsA.Add("CountErrors", queryErrors.Count());
-
-
-                var queryErrorsLast10 = _prossLogEntriesCurrentIndex.ToList().AsEnumerable<ProcessLogEntry>().Reverse().Take(10).Where(k => k.HasError);
-                totsA.Add("CountErrorsLast10", queryErrorsLast10.Count());
+                var queryErrors = entries.Where(k => k != null && k.HasError);
+                totals.Add("CountErrors", queryErrors.Count());
 
 
-                int fails_1 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndAction.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
-                int success_1 = totsA.Where(t => t.Key == ProcessLogEntryType.EndAction.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                var queryErrorsLast10 = entries.ToList().AsEnumerable<ProcessLogEntry>().Reverse().Take(10).Where(k => k.HasError);
+                totals.Add("CountErrorsLast10", queryErrorsLast10.Count());
 
-                int fails_2 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorAddMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
-                int success_2 = totsA.Where(t => t.Key == ProcessLogEntryType.AddMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_3 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
-                int success_3 = totsA.Where(t => t.Key == ProcessLogEntryType.DeleteMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int fails_1 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorEndAction.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_1 = totals.Where(t => t.Key == ProcessLogEntryType.EndAction.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_4 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorGetMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
-                int success_4 = totsA.Where(t => t.Key == ProcessLogEntryType.GetMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int fails_2 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorAddMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_2 = totals.Where(t => t.Key == ProcessLogEntryType.AddMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_5 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndExecution.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
-                int success_5 = totsA.Where(t => t.Key == ProcessLogEntryType.EndExecution.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int fails_3 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_3 = totals.Where(t => t.Key == ProcessLogEntryType.DeleteMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+
+                int fails_4 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorGetMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_4 = totals.Where(t => t.Key == ProcessLogEntryType.GetMessage.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+
+                int fails_5 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorEndExecution.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
+                int success_5 = totals.Where(t => t.Key == ProcessLogEntryType.EndExecution.ToString() + "_Count").Sum(t => Convert.ToInt32(t.Value));
 
                 int sum1 = fails_1 + success_1;
                 int sum2 = fails_2 + success_2;
@@ -1610,36 +1605,36 @@ namespace MIROLIX.Flux.Runtime
                 int sum4 = fails_4 + success_4;
                 int sum5 = fails_5 + success_5;
                 if (sum2 != 0)
-                    totsA.Add(ProcessLogEntryType.AddMessage.ToString() + "_Health", Convert.ToDecimal(success_2) / sum2);
+                    totals.Add(ProcessLogEntryType.AddMessage.ToString() + "_Health", Convert.ToDecimal(success_2) / sum2);
                 if (sum1 != 0)
-                    totsA.Add(ProcessLogEntryType.EndAction.ToString() + "_Health", Convert.ToDecimal(success_1) / sum1);
+                    totals.Add(ProcessLogEntryType.EndAction.ToString() + "_Health", Convert.ToDecimal(success_1) / sum1);
                 if (sum3 != 0)
-                    totsA.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_Health", Convert.ToDecimal(success_3) / sum3);
+                    totals.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_Health", Convert.ToDecimal(success_3) / sum3);
                 if (sum4 != 0)
-                    totsA.Add(ProcessLogEntryType.GetMessage.ToString() + "_Health", Convert.ToDecimal(success_4) / sum4);
+                    totals.Add(ProcessLogEntryType.GetMessage.ToString() + "_Health", Convert.ToDecimal(success_4) / sum4);
                 if (sum5 != 0)
-                    totsA.Add(ProcessLogEntryType.EndExecution.ToString() + "_Health", Convert.ToDecimal(success_5) / sum5);
+                    totals.Add(ProcessLogEntryType.EndExecution.ToString() + "_Health", Convert.ToDecimal(success_5) / sum5);
 
 
                 int r = sum1 + sum2 + sum3 + sum4 + sum5;
                 int t_all = success_1 + success_2 + success_3 + success_4 + success_5;
                 if (r != 0)
-                    totsA.Add("Health", Convert.ToDecimal(t_all) / r);
+                    totals.Add("Health", Convert.ToDecimal(t_all) / r);
 
-                int fails_1_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndAction.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
-                int success_1_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.EndAction.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int fails_1_last10 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorEndAction.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_1_last10 = totals.Where(t => t.Key == ProcessLogEntryType.EndAction.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_2_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorAddMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
-                int success_2_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.AddMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int fails_2_last10 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorAddMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_2_last10 = totals.Where(t => t.Key == ProcessLogEntryType.AddMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_3_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
-                int success_3_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.DeleteMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int fails_3_last10 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorDeleteMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_3_last10 = totals.Where(t => t.Key == ProcessLogEntryType.DeleteMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_4_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorGetMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
-                int success_4_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.GetMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int fails_4_last10 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorGetMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_4_last10 = totals.Where(t => t.Key == ProcessLogEntryType.GetMessage.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
-                int fails_5_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.ErrorEndExecution.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
-                int success_5_last10 = totsA.Where(t => t.Key == ProcessLogEntryType.EndExecution.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int fails_5_last10 = totals.Where(t => t.Key == ProcessLogEntryType.ErrorEndExecution.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
+                int success_5_last10 = totals.Where(t => t.Key == ProcessLogEntryType.EndExecution.ToString() + "_CountLast10").Sum(t => Convert.ToInt32(t.Value));
 
                 int sum1_last10 = fails_1_last10 + success_1_last10;
                 int sum2_last10 = fails_2_last10 + success_2_last10;
@@ -1648,21 +1643,21 @@ namespace MIROLIX.Flux.Runtime
                 int sum5_last10 = fails_5_last10 + success_5_last10;
 
                 if (sum2_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.AddMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_2_last10) / sum2_last10);
+                    totals.Add(ProcessLogEntryType.AddMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_2_last10) / sum2_last10);
                 if (sum1_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.EndAction.ToString() + "_HealthLast10", Convert.ToDecimal(success_1_last10) / sum1_last10);
+                    totals.Add(ProcessLogEntryType.EndAction.ToString() + "_HealthLast10", Convert.ToDecimal(success_1_last10) / sum1_last10);
                 if (sum3_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_3_last10) / sum3_last10);
+                    totals.Add(ProcessLogEntryType.DeleteMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_3_last10) / sum3_last10);
                 if (sum4_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.GetMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_4_last10) / sum4_last10);
+                    totals.Add(ProcessLogEntryType.GetMessage.ToString() + "_HealthLast10", Convert.ToDecimal(success_4_last10) / sum4_last10);
                 if (sum5_last10 != 0)
-                    totsA.Add(ProcessLogEntryType.EndExecution.ToString() + "_HealthLast10", Convert.ToDecimal(success_5_last10) / sum5_last10);
+                    totals.Add(ProcessLogEntryType.EndExecution.ToString() + "_HealthLast10", Convert.ToDecimal(success_5_last10) / sum5_last10);
 
 
                 int r_last10 = sum1_last10 + sum2_last10 + sum3_last10 + sum4_last10 + sum5_last10;
                 int t_last10 = success_1_last10 + success_2_last10 + success_3_last10 + success_4_last10 + success_5_last10;
                 if (r_last10 != 0)
-                    totsA.Add("HealthLast10", Convert.ToDecimal(t_last10) / r_last10);
+                    totals.Add("HealthLast10", Convert.ToDecimal(t_last10) / r_last10);
             }
         }
 
@@ -1792,7 +1787,6 @@ namespace MIROLIX.Flux.Runtime
                                         
                                         _eventLog.WriteLog(EventType.Trace, "CheckThreadSettings.Load()", null, "Lista de parámetros", null, proc.Value.Settings);
 
-                                        proc.Value.IsLoaded = false;
                                         // A process whose instance could not be created stays not loaded.
                                         proc.Value.IsLoaded = proc.Value.Instance != null;
 
@@ -1884,8 +1878,7 @@ namespace MIROLIX.Flux.Runtime
                             if (setAsNew && tempCurrentProcess.ContainsKey("IsDisabled") && !Core.ToBoolean(tempCurrentProcess["IsDisabled"]))
                             {
                                 //Proceso fue leido, pero no está en el diccionario de ejecución
-                                Process currentProcess = null;
-                                currentProcess = new Process();
+                                Process currentProcess = new Process();
                                 currentProcess.IsLoaded = false;
 
                                 SetConfigNewProcess(ref currentProcess, tempCurrentProcess);
