@@ -1,4 +1,3 @@
-using MIROLIX.Flux;
 using MIROLIX.Flux.Result;
 using System;
 using System.Collections.Generic;
@@ -202,13 +201,13 @@ namespace MIROLIX.Flux.Configuration
             string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_tst.cflx2", workerName, instanceNumber);
             // The file is opened with append set to false, so an existing file is replaced. A
             // serialization failure can leave it truncated.
-            using (StreamWriter _testData = new StreamWriter(filePath, false, Encoding.UTF8))
+            using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
             {
                 try
                 {
                     Newtonsoft.Json.JsonSerializerSettings s = new Newtonsoft.Json.JsonSerializerSettings();
                     s.Formatting = Newtonsoft.Json.Formatting.Indented;
-                    _testData.Write(Core.SerializeObjectToJSON(dicsThreadSettings, s));
+                    writer.Write(Core.SerializeObjectToJSON(dicsThreadSettings, s));
                 }
                 catch (Exception ex)
                 {
@@ -218,7 +217,7 @@ namespace MIROLIX.Flux.Configuration
                 }
                 finally
                 {
-                    _testData.Close();
+                    writer.Close();
                 }
             }
         }
@@ -232,13 +231,13 @@ namespace MIROLIX.Flux.Configuration
         {
             string pathFile = CurrentFolder();
             string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_wst.cflx2", workerName, instanceNumber);
-            using (StreamWriter _testData = new StreamWriter(filePath, false, Encoding.UTF8))
+            using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
             {
                 try
                 {
                     Newtonsoft.Json.JsonSerializerSettings s = new Newtonsoft.Json.JsonSerializerSettings();
                     s.Formatting = Newtonsoft.Json.Formatting.Indented;
-                    _testData.Write(Core.SerializeObjectToJSON(dicWorkerSettings, s));
+                    writer.Write(Core.SerializeObjectToJSON(dicWorkerSettings, s));
                 }
                 catch (Exception ex)
                 {
@@ -246,7 +245,7 @@ namespace MIROLIX.Flux.Configuration
                 }
                 finally
                 {
-                    _testData.Close();
+                    writer.Close();
                 }
             }
         }
@@ -306,11 +305,11 @@ namespace MIROLIX.Flux.Configuration
             string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_wst.cflx2", workerName, instanceNumber);
             if (File.Exists(filePath))
             {
-                using (StreamReader _testData = new StreamReader(filePath, Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(filePath, Encoding.UTF8))
                 {
                     try
                     {
-                        workerSettings = Core.DeserializeObjectFromJSON<Dictionary<string, object>>(_testData.ReadToEnd());
+                        workerSettings = Core.DeserializeObjectFromJSON<Dictionary<string, object>>(reader.ReadToEnd());
                         if (workerSettings != null && workerSettings.ContainsKey("ParametersDataType") && workerSettings["ParametersDataType"] != null)
                         {
                             // The data type is matched by substring, and json is tested before
@@ -354,7 +353,7 @@ namespace MIROLIX.Flux.Configuration
                     }
                     finally
                     {
-                        _testData.Close();
+                        reader.Close();
                     }
                 }
             }
@@ -492,11 +491,11 @@ namespace MIROLIX.Flux.Configuration
             string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_tst.cflx2", workerName, instanceNumber);
             if (File.Exists(filePath))
             {
-                using (StreamReader _testData = new StreamReader(filePath, Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(filePath, Encoding.UTF8))
                 {
                     try
                     {
-                        threadSettings = Core.DeserializeObjectFromJSON<Dictionary<string, Dictionary<string, object>>>(_testData.ReadToEnd());
+                        threadSettings = Core.DeserializeObjectFromJSON<Dictionary<string, Dictionary<string, object>>>(reader.ReadToEnd());
                         if (threadSettings != null)
                         {
                             // The loop walks a copy because it writes back into threadSettings.
@@ -546,7 +545,7 @@ namespace MIROLIX.Flux.Configuration
                     }
                     finally
                     {
-                        _testData.Close();
+                        reader.Close();
                     }
                 }
             }
@@ -634,11 +633,11 @@ namespace MIROLIX.Flux.Configuration
                     string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_{2}_ast.cflx2", workerName, instanceNumber, assemblyId);
                     if (File.Exists(filePath))
                     {
-                        using (StreamReader _testData = new StreamReader(filePath, Encoding.UTF8))
+                        using (StreamReader reader = new StreamReader(filePath, Encoding.UTF8))
                         {
                             try
                             {
-                                dtBin = Core.DeserializeObjectFromJSON<DataTable>(_testData.ReadToEnd());
+                                dtBin = Core.DeserializeObjectFromJSON<DataTable>(reader.ReadToEnd());
                             }
                             catch (Exception ex)
                             {
@@ -646,7 +645,7 @@ namespace MIROLIX.Flux.Configuration
                             }
                             finally
                             {
-                                _testData.Close();
+                                reader.Close();
                             }
                         }
                     }
@@ -675,11 +674,11 @@ namespace MIROLIX.Flux.Configuration
                         string filePath = pathFile + @"\" + string.Format(@"{0}_{1}_{2}_ast.cflx2", workerName, instanceNumber, assemblyId);
                         if (File.Exists(filePath))
                         {
-                            using (StreamReader _testData = new StreamReader(filePath, Encoding.UTF8))
+                            using (StreamReader reader = new StreamReader(filePath, Encoding.UTF8))
                             {
                                 try
                                 {
-                                    dtBin = Core.DeserializeObjectFromJSON<DataTable>(_testData.ReadToEnd());
+                                    dtBin = Core.DeserializeObjectFromJSON<DataTable>(reader.ReadToEnd());
                                     // A table read from the file clears any earlier database
                                     // error, so callers checking HasError proceed.
                                     if (dtBin != null) _fluxResult = new FluxResult(GetCurrentMethod());
@@ -690,7 +689,7 @@ namespace MIROLIX.Flux.Configuration
                                 }
                                 finally
                                 {
-                                    _testData.Close();
+                                    reader.Close();
                                 }
                             }
                         }
@@ -805,11 +804,11 @@ namespace MIROLIX.Flux.Configuration
             Dictionary<string, object> diccDbParams = null;
             if (File.Exists(filePath))
             {
-                using (StreamReader _testData = new StreamReader(filePath, Encoding.UTF8))
+                using (StreamReader reader = new StreamReader(filePath, Encoding.UTF8))
                 {
                     try
                     {
-                        tcustomsettings = Core.DeserializeObjectFromJSON<Dictionary<string, object>>(_testData.ReadToEnd());
+                        tcustomsettings = Core.DeserializeObjectFromJSON<Dictionary<string, object>>(reader.ReadToEnd());
                         if (tcustomsettings.ContainsKey("ParametersDataType") && tcustomsettings["ParametersDataType"] != null)
                         {
                             if (tcustomsettings["ParametersDataType"].ToString().Contains(StorageDataType.json.ToString()))
@@ -861,7 +860,7 @@ namespace MIROLIX.Flux.Configuration
                     }
                     finally
                     {
-                        _testData.Close();
+                        reader.Close();
                     }
                 }
             }
@@ -984,13 +983,13 @@ namespace MIROLIX.Flux.Configuration
                         // Files are always written under the instance-specific name, never the
                         // shared "q_" name that the loader also accepts.
                         filePath = pathFile + @"\" + string.Format(@"{0}_{1}_{2}_qst.cflx2", workerName, instanceNumber, item.Key);
-                        using (StreamWriter _testData = new StreamWriter(filePath, false, Encoding.UTF8))
+                        using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
                         {
                             try
                             {
                                 var s = new Newtonsoft.Json.JsonSerializerSettings();
                                 s.Formatting = Newtonsoft.Json.Formatting.Indented;
-                                _testData.Write(Core.SerializeObjectToJSON(item.Value, s));
+                                writer.Write(Core.SerializeObjectToJSON(item.Value, s));
                             }
                             catch (Exception ex)
                             {
@@ -998,7 +997,7 @@ namespace MIROLIX.Flux.Configuration
                             }
                             finally
                             {
-                                _testData.Close();
+                                writer.Close();
                             }
                         }
                     }
@@ -1052,7 +1051,7 @@ namespace MIROLIX.Flux.Configuration
                 if (dicWorkerSettings[WorkerSettingsParametersName.ProcessLogListCapacity.ToString()] == null)
                     dicWorkerSettings[WorkerSettingsParametersName.ProcessLogListCapacity.ToString()] = 1000;
                 if (dicWorkerSettings[WorkerSettingsParametersName.ReportStatusInterval.ToString()] == null)
-                    dicWorkerSettings[WorkerSettingsParametersName.ReportStatusInterval.ToString()] = (int)15000;
+                    dicWorkerSettings[WorkerSettingsParametersName.ReportStatusInterval.ToString()] = 15000;
                 // A missing SettingsSourceMode defaults to Database, so the next SourceMode read
                 // parses to Database.
                 if (dicWorkerSettings[WorkerSettingsParametersName.SettingsSourceMode.ToString()] == null)

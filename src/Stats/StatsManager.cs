@@ -159,7 +159,7 @@ namespace MIROLIX.Flux.Stats
         /// not caught here and ends the loop.
         /// </summary>
         private void ReportWorkerToDataBase(WorkerStatsReportMode reportMode, string workerName, int instanceNumber, string serverName, string solutionName,
-                                            Dictionary<string, object> totsA,
+                                            Dictionary<string, object> totsWorker,
                                             StorageDataType storageDataType)
         {
             // Declare variables
@@ -169,13 +169,13 @@ namespace MIROLIX.Flux.Stats
             // Check if stats data is gonna to be stored as JSON and build the totStatsJson field
             if (storageDataType.ToString().Contains(StorageDataType.json.ToString()))
             {
-                totStatsJson = Core.SerializeObjectToJSON(totsA);
+                totStatsJson = Core.SerializeObjectToJSON(totsWorker);
             }
             
             // Check if stats data is gonna to be stored as XML and build the totStatsXML field
             if (storageDataType.ToString().Contains(StorageDataType.xml.ToString()))
             {
-                totStatsXML = Core.SerializeObjectToXML(totsA, rootNode: "Flux");
+                totStatsXML = Core.SerializeObjectToXML(totsWorker, rootNode: "Flux");
             }
 
             // Add data to the spflux.WorkerStats (Inform WorkerStats to Database returning the Messages of stats storaged at Database)
@@ -185,31 +185,31 @@ namespace MIROLIX.Flux.Stats
                 instanceNumber,
                 serverName,
                 solutionName,
-                totsA.ContainsKey("AddMessage_Health") ? totsA["AddMessage_Health"] : DBNull.Value,
-                totsA.ContainsKey("DeleteMessage_Health") ? totsA["DeleteMessage_Health"] : DBNull.Value,
-                totsA.ContainsKey("GetMessage_Health") ? totsA["GetMessage_Health"] : DBNull.Value,
-                totsA.ContainsKey("EndAction_Health") ? totsA["EndAction_Health"] : DBNull.Value,
-                totsA.ContainsKey("EndExecution_Health") ? totsA["EndExecution_Health"] : DBNull.Value,
-                totsA.ContainsKey("AddMessage_HealthLast10") ? totsA["AddMessage_HealthLast10"] : DBNull.Value,
-                totsA.ContainsKey("DeleteMessage_HealthLast10") ? totsA["DeleteMessage_HealthLast10"] : DBNull.Value,
-                totsA.ContainsKey("GetMessage_HealthLast10") ? totsA["GetMessage_HealthLast10"] : DBNull.Value,
-                totsA.ContainsKey("EndAction_HealthLast10") ? totsA["EndAction_HealthLast10"] : DBNull.Value,
-                totsA.ContainsKey("EndExecution_HealthLast10") ? totsA["EndExecution_HealthLast10"] : DBNull.Value,
-                totsA.ContainsKey("AddMessage_AvgTime") ? totsA["AddMessage_AvgTime"] : DBNull.Value,
-                totsA.ContainsKey("DeleteMessage_AvgTime") ? totsA["DeleteMessage_AvgTime"] : DBNull.Value,
-                totsA.ContainsKey("GetMessage_AvgTime") ? totsA["GetMessage_AvgTime"] : DBNull.Value,
-                totsA.ContainsKey("EndAction_AvgTime") ? totsA["EndAction_AvgTime"] : DBNull.Value,
-                totsA.ContainsKey("EndExecution_AvgTime") ? totsA["EndExecution_AvgTime"] : DBNull.Value,
-                totsA.ContainsKey("AddMessage_AvgTimeLast10") ? totsA["AddMessage_AvgTimeLast10"] : DBNull.Value,
-                totsA.ContainsKey("DeleteMessage_AvgTimeLast10") ? totsA["DeleteMessage_AvgTimeLast10"] : DBNull.Value,
-                totsA.ContainsKey("GetMessage_AvgTimeLast10") ? totsA["GetMessage_AvgTimeLast10"] : DBNull.Value,
-                totsA.ContainsKey("EndAction_AvgTimeLast10") ? totsA["EndAction_AvgTimeLast10"] : DBNull.Value,
-                totsA.ContainsKey("EndExecution_AvgTimeLast10") ? totsA["EndExecution_AvgTimeLast10"] : DBNull.Value,
-                totsA.ContainsKey("Health") ? totsA["Health"] : DBNull.Value,
-                totsA.ContainsKey("HealthLast10") ? totsA["HealthLast10"] : DBNull.Value,
-                totsA.ContainsKey("Count") ? totsA["Count"] : DBNull.Value,
-                totsA.ContainsKey("CountErrors") ? totsA["CountErrors"] : DBNull.Value,
-                totsA.ContainsKey("CountErrorsLast10") ? totsA["CountErrorsLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("AddMessage_Health") ? totsWorker["AddMessage_Health"] : DBNull.Value,
+                totsWorker.ContainsKey("DeleteMessage_Health") ? totsWorker["DeleteMessage_Health"] : DBNull.Value,
+                totsWorker.ContainsKey("GetMessage_Health") ? totsWorker["GetMessage_Health"] : DBNull.Value,
+                totsWorker.ContainsKey("EndAction_Health") ? totsWorker["EndAction_Health"] : DBNull.Value,
+                totsWorker.ContainsKey("EndExecution_Health") ? totsWorker["EndExecution_Health"] : DBNull.Value,
+                totsWorker.ContainsKey("AddMessage_HealthLast10") ? totsWorker["AddMessage_HealthLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("DeleteMessage_HealthLast10") ? totsWorker["DeleteMessage_HealthLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("GetMessage_HealthLast10") ? totsWorker["GetMessage_HealthLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("EndAction_HealthLast10") ? totsWorker["EndAction_HealthLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("EndExecution_HealthLast10") ? totsWorker["EndExecution_HealthLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("AddMessage_AvgTime") ? totsWorker["AddMessage_AvgTime"] : DBNull.Value,
+                totsWorker.ContainsKey("DeleteMessage_AvgTime") ? totsWorker["DeleteMessage_AvgTime"] : DBNull.Value,
+                totsWorker.ContainsKey("GetMessage_AvgTime") ? totsWorker["GetMessage_AvgTime"] : DBNull.Value,
+                totsWorker.ContainsKey("EndAction_AvgTime") ? totsWorker["EndAction_AvgTime"] : DBNull.Value,
+                totsWorker.ContainsKey("EndExecution_AvgTime") ? totsWorker["EndExecution_AvgTime"] : DBNull.Value,
+                totsWorker.ContainsKey("AddMessage_AvgTimeLast10") ? totsWorker["AddMessage_AvgTimeLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("DeleteMessage_AvgTimeLast10") ? totsWorker["DeleteMessage_AvgTimeLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("GetMessage_AvgTimeLast10") ? totsWorker["GetMessage_AvgTimeLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("EndAction_AvgTimeLast10") ? totsWorker["EndAction_AvgTimeLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("EndExecution_AvgTimeLast10") ? totsWorker["EndExecution_AvgTimeLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("Health") ? totsWorker["Health"] : DBNull.Value,
+                totsWorker.ContainsKey("HealthLast10") ? totsWorker["HealthLast10"] : DBNull.Value,
+                totsWorker.ContainsKey("Count") ? totsWorker["Count"] : DBNull.Value,
+                totsWorker.ContainsKey("CountErrors") ? totsWorker["CountErrors"] : DBNull.Value,
+                totsWorker.ContainsKey("CountErrorsLast10") ? totsWorker["CountErrorsLast10"] : DBNull.Value,
                 storageDataType.ToString(),
                 totStatsJson,
                 totStatsXML);
@@ -220,7 +220,7 @@ namespace MIROLIX.Flux.Stats
                 reportMode != WorkerStatsReportMode.DatabaseWithoutDetailsOrFile)
             {
                 // Database Reporting Mode --------------------------------------------
-                foreach (var dicTotsDetail in totsA)
+                foreach (var dicTotsDetail in totsWorker)
                 {
                     // Add data to the spflux.WorkerStatsDetail
                     // -----------------------------------------------
@@ -265,18 +265,18 @@ namespace MIROLIX.Flux.Stats
                 {
                     // Get the pattern to invoke the file
                     string curDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    string wtsFileExtension = null;
+                    string wtsFilePath = null;
 
                     // Check if stats data is gonna to be stored as JSON
                     if (storageDataType.ToString().IndexOf(StorageDataType.json.ToString()) > -1)
                     {
 
-                        wtsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
+                        wtsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.json.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wtsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wtsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
@@ -298,12 +298,12 @@ namespace MIROLIX.Flux.Stats
                     // Check if stats data is gonna to be stored as XML
                     if (storageDataType.ToString().IndexOf(StorageDataType.xml.ToString()) > -1)
                     {
-                        wtsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
+                        wtsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.xml.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wtsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wtsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
@@ -342,18 +342,18 @@ namespace MIROLIX.Flux.Stats
 
                     // Get the pattern to invoke the file
                     string curDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    string wtsFileExtension = null;
+                    string wtsFilePath = null;
 
                     // Check if stats data is gonna to be stored as JSON
                     if (storageDataType.ToString().IndexOf(StorageDataType.json.ToString()) > -1)
                     {
 
-                        wtsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
+                        wtsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.json.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wtsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wtsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
@@ -375,12 +375,12 @@ namespace MIROLIX.Flux.Stats
                     // Check if stats data is gonna to be stored as XML
                     if (storageDataType.ToString().IndexOf(StorageDataType.xml.ToString()) > -1)
                     {
-                        wtsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
+                        wtsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wts.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.xml.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wtsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wtsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
@@ -413,14 +413,14 @@ namespace MIROLIX.Flux.Stats
         /// instead of _wts, so worker and thread files never share a name.
         /// </summary>
         public void InformWorkerStats(WorkerStatsReportMode reportMode, string workerName, int instanceNumber, string serverName, string solutionName,
-                                    Dictionary<string, object> totsA, StorageDataType storageDataType)
+                                    Dictionary<string, object> totsWorker, StorageDataType storageDataType)
         {
             try
             {
                 // Database Reporting Mode --------------------------------------------
                 if (reportMode == WorkerStatsReportMode.Database || reportMode == WorkerStatsReportMode.DatabaseWithoutDetails)
                 {
-                    this.ReportWorkerToDataBase(reportMode, workerName, instanceNumber, serverName, solutionName, totsA, storageDataType);
+                    this.ReportWorkerToDataBase(reportMode, workerName, instanceNumber, serverName, solutionName, totsWorker, storageDataType);
 
                     // Verify if the method to report return any error, in this case return all result to caller
                     this._fluxResult = this.databaseAccess.Result;
@@ -431,22 +431,22 @@ namespace MIROLIX.Flux.Stats
                 {
                     // Get the pattern to invoke the file
                     string curDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    string wwsFileExtension = null;
+                    string wwsFilePath = null;
 
                     // Check if stats data is gonna to be stored as JSON
                     if (storageDataType.ToString().IndexOf(StorageDataType.json.ToString()) > -1)
                     {
 
-                        wwsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
+                        wwsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.json.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wwsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wwsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToJSON(totsA));
+                                outputFile.Write(Core.SerializeObjectToJSON(totsWorker));
                             }
                             catch (Exception ex)
                             {
@@ -464,16 +464,16 @@ namespace MIROLIX.Flux.Stats
                     // Check if stats data is gonna to be stored as XML
                     if (storageDataType.ToString().IndexOf(StorageDataType.xml.ToString()) > -1)
                     {
-                        wwsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
+                        wwsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.xml.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wwsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wwsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToXML(totsA, rootNode: "Flux"));
+                                outputFile.Write(Core.SerializeObjectToXML(totsWorker, rootNode: "Flux"));
                             }
                             catch (Exception ex)
                             {
@@ -494,7 +494,7 @@ namespace MIROLIX.Flux.Stats
                 {
                     try
                     {
-                        this.ReportWorkerToDataBase(reportMode, workerName, instanceNumber, serverName, solutionName, totsA, storageDataType);
+                        this.ReportWorkerToDataBase(reportMode, workerName, instanceNumber, serverName, solutionName, totsWorker, storageDataType);
 
                         // Verify if the method to report return any error, in this case return all result to caller
                         this._fluxResult = this.databaseAccess.Result;
@@ -506,22 +506,22 @@ namespace MIROLIX.Flux.Stats
 
                     // Get the pattern to invoke the file
                     string curDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    string wwsFileExtension = null;
+                    string wwsFilePath = null;
 
                     // Check if stats data is gonna to be stored as JSON
                     if (storageDataType.ToString().IndexOf(StorageDataType.json.ToString()) > -1)
                     {
 
-                        wwsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
+                        wwsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.json.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wwsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wwsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToJSON(totsA));
+                                outputFile.Write(Core.SerializeObjectToJSON(totsWorker));
                             }
                             catch (Exception ex)
                             {
@@ -539,16 +539,16 @@ namespace MIROLIX.Flux.Stats
                     // Check if stats data is gonna to be stored as XML
                     if (storageDataType.ToString().IndexOf(StorageDataType.xml.ToString()) > -1)
                     {
-                        wwsFileExtension = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
+                        wwsFilePath = curDirectory + "\\" + String.Format("{0}_{1}_{2}_wws.rflx2",
                                                workerName,
                                                instanceNumber,
                                                StorageDataType.xml.ToString());
 
-                        using (StreamWriter outputFile = new StreamWriter(wwsFileExtension, false, Encoding.UTF8))
+                        using (StreamWriter outputFile = new StreamWriter(wwsFilePath, false, Encoding.UTF8))
                         {
                             try
                             {
-                                outputFile.Write(Core.SerializeObjectToXML(totsA, rootNode: "Flux"));
+                                outputFile.Write(Core.SerializeObjectToXML(totsWorker, rootNode: "Flux"));
                             }
                             catch (Exception ex)
                             {
