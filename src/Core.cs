@@ -21,16 +21,16 @@ namespace MIROLIX.Flux
         {
             // Each column name becomes a key. DataTable already rejects duplicate column names, so
             // Add does not throw on a repeated key here.
-            Dictionary<string, object> dictionaryProductivity = new Dictionary<string, object>();
+            Dictionary<string, object> rowValues = new Dictionary<string, object>();
 
             foreach (DataColumn column in dr.Table.Columns)
             {
                 // DBNull is turned into a plain null, so callers can test entries with "== null"
                 // instead of checking for DBNull.
-                dictionaryProductivity.Add(column.ColumnName, ((dr.IsNull(column.ColumnName)) || (dr[column.ColumnName] is DBNull)) ? null : dr[column.ColumnName]);
+                rowValues.Add(column.ColumnName, ((dr.IsNull(column.ColumnName)) || (dr[column.ColumnName] is DBNull)) ? null : dr[column.ColumnName]);
             }
 
-            return dictionaryProductivity;
+            return rowValues;
         }
 
         /// <summary>
@@ -52,9 +52,7 @@ namespace MIROLIX.Flux
         /// <returns>Cadena de texto (string) representando el objeto serializado.</returns>
         public static string SerializeObjectToJSON(object toSerialize, JsonSerializerSettings jsonSettings)
         {
-            string jsonString = null;
-            jsonString = JsonConvert.SerializeObject(toSerialize, jsonSettings);
-            return jsonString;
+            return JsonConvert.SerializeObject(toSerialize, jsonSettings);
         }
 
         /// <summary>
@@ -80,7 +78,6 @@ namespace MIROLIX.Flux
         /// <returns>Cadena de texto (string) representando el objeto serializado.</returns>
         public static string SerializeObjectToXML(object toSerialize, JsonSerializerSettings jsonSettings, string rootNode = "Flux")
         {
-            string xmlString = null;
             // The object goes to JSON first and then to XML, so JSON settings such as null
             // handling or converters also shape the XML.
             string jsonString = JsonConvert.SerializeObject(toSerialize, jsonSettings);
@@ -88,9 +85,7 @@ namespace MIROLIX.Flux
             // properties would otherwise give an XML document with more than one root. With the
             // default root "Flux", the object {"A":1,"B":2} becomes <Flux><A>1</A><B>2</B></Flux>.
             XmlNode xmlNode = JsonConvert.DeserializeXmlNode(jsonString,rootNode);
-            xmlString = xmlNode.OuterXml;
-
-            return xmlString;
+            return xmlNode.OuterXml;
         }
 
         /// <summary>
@@ -158,8 +153,6 @@ namespace MIROLIX.Flux
         /// <returns>Respuesta del Transformacion. True or False.</returns>
         public static bool ToBoolean(object valueToCheck)
         {
-            bool valueToReturn = false;
-
             // Null and the empty string both count as false without attempting a conversion.
             if (valueToCheck != null && valueToCheck.ToString() != String.Empty)
             {
@@ -172,7 +165,7 @@ namespace MIROLIX.Flux
                 else return Convert.ToBoolean(valueToCheck);
             }
 
-            return valueToReturn;
+            return false;
 
         }
     }

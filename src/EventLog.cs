@@ -1201,7 +1201,7 @@ namespace MIROLIX.Flux
                         TableOperation insertOperation = TableOperation.Insert(objLogEntry);
 
                         /// SCRIPTUUUURAAAAAA!!!
-                        TableResult tbResult = await table.ExecuteAsync(insertOperation);
+                        await table.ExecuteAsync(insertOperation);
                     }
                     // The enum's name is matched by substring, not by equality. Any storage type
                     // whose name contains "Database" takes this branch, and the same holds for
@@ -1419,7 +1419,7 @@ namespace MIROLIX.Flux
         public Dictionary<string, object> ToDictionary()
         {
             return JsonConvert.DeserializeObject<Dictionary<string, object>>(
-                    JsonConvert.SerializeObject(this));;
+                    JsonConvert.SerializeObject(this));
         }
 
 

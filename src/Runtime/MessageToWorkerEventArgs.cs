@@ -1,3 +1,4 @@
+using MIROLIX.Flux.Queues;
 using System;
 
 namespace MIROLIX.Flux.Runtime
@@ -7,14 +8,14 @@ namespace MIROLIX.Flux.Runtime
     /// </summary>
     public class MessageToWorkerEventArgs : EventArgs
     {
-        private MIROLIX.Flux.Queues.FluxMessage _fluxMessage;
+        private FluxMessage _fluxMessage;
 
-        public MessageToWorkerEventArgs(MIROLIX.Flux.Queues.FluxMessage fluxMessage)
+        public MessageToWorkerEventArgs(FluxMessage fluxMessage)
         {
             _fluxMessage = fluxMessage;
         }
 
-        public MIROLIX.Flux.Queues.FluxMessage Message
+        public FluxMessage Message
         {
             get
             {

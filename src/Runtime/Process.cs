@@ -50,8 +50,6 @@ namespace MIROLIX.Flux.Runtime
         /// <returns>Instance of Scheduling object</returns>
         public static Schedule GetSchedule(Dictionary<string, object> settings)
         {
-            Schedule s = null;
-
             Schedule.FrequencyType frequencyType = settings["ScheduleFrequencyType"] != null && settings["ScheduleFrequencyType"].ToString() != "" ? ((Schedule.FrequencyType)Enum.Parse(typeof(Schedule.FrequencyType), settings["ScheduleFrequencyType"].ToString(), true)) : Schedule.FrequencyType.Daily;
             int every = settings["ScheduleEvery"] != null && settings["ScheduleEvery"].ToString() != "" ? int.Parse(settings["ScheduleEvery"].ToString()) : 1;
             int specificDay = settings["ScheduleSpecificDay"] != null && settings["ScheduleSpecificDay"].ToString() != "" ? int.Parse(settings["ScheduleSpecificDay"].ToString()) : 0;
@@ -73,9 +71,7 @@ namespace MIROLIX.Flux.Runtime
             DateTime endDateTime = settings["ScheduleEndDate"] != null && settings["ScheduleEndDate"].ToString() != "" ? DateTime.Parse(settings["ScheduleEndDate"].ToString()) : DateTime.MaxValue;
 
             // IdThread has no fallback, so a null value throws here.
-            s = new Schedule(settings["IdThread"].ToString(), frequencyType, every, specificDay, dailyFrequencyType, onceAt, everyMinutesEveryXMinutes, startTime, endTime, startDateTime, endDateTime);
-
-            return s;
+            return new Schedule(settings["IdThread"].ToString(), frequencyType, every, specificDay, dailyFrequencyType, onceAt, everyMinutesEveryXMinutes, startTime, endTime, startDateTime, endDateTime);
         }
 
         #region IDisposable Support

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 
 namespace MIROLIX.Flux.Runtime
 {
@@ -15,7 +14,7 @@ namespace MIROLIX.Flux.Runtime
         /// <summary>
         /// Maximum number of entries kept. When it is reached, the oldest entry is dropped.
         /// </summary>
-        private int capac = 1000;
+        private int capacity = 1000;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ProcessLog"/> class.
@@ -23,7 +22,7 @@ namespace MIROLIX.Flux.Runtime
         public ProcessLog(int queueCapacity = 1000)
         {
             queueLogEntry = new List<ProcessLogEntry>(queueCapacity);
-            capac = queueCapacity;
+            capacity = queueCapacity;
         }
 
         public void Add(ProcessLogEntry processLogEntry)
@@ -32,7 +31,7 @@ namespace MIROLIX.Flux.Runtime
             // interleave.
             lock (queueLogEntry)
             {
-                if (queueLogEntry.Count >= capac)
+                if (queueLogEntry.Count >= capacity)
                 {
                     // Removing index 0 shifts the whole list, which costs O(capacity) per add once
                     // the log is full.
@@ -49,14 +48,14 @@ namespace MIROLIX.Flux.Runtime
             {
                 // Returns a snapshot copy, so callers can enumerate it while other threads keep
                 // adding.
-                List<ProcessLogEntry> logEntries = new List<ProcessLogEntry>();
+                List<ProcessLogEntry> logEntries;
 
                 lock (queueLogEntry)
                 {
                     logEntries = new List<ProcessLogEntry>(queueLogEntry);
                 }
 
-                return logEntries.ToList<ProcessLogEntry>();
+                return logEntries;
             }
         }
 

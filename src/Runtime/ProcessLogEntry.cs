@@ -100,16 +100,16 @@ namespace MIROLIX.Flux.Runtime
                 string key = null;
                 object value = null;
 
-                foreach (object value2 in keysAndValues)
+                foreach (object item in keysAndValues)
                 {
                     if (!isKey)
                     {
-                        key = value2 == null ? string.Empty : value2.ToString();
+                        key = item == null ? string.Empty : item.ToString();
                         isKey = true;
                     }
                     else
                     {
-                        value = value2 == null ? null : value2;
+                        value = item;
                         isKey = false;
                         ple.Properties.Add(key, value);
                     }

@@ -178,9 +178,8 @@ namespace MIROLIX.Flux.Runtime
             FluxResult result = new FluxResult("SendToQueue()");
 
             //Creacion de los parametros de escritura
-            Dictionary<string, object> settings = null;
             // A copy of the process settings, passed as event parameters when the add fails.
-            settings = new Dictionary<string, object>();
+            Dictionary<string, object> settings = new Dictionary<string, object>();
             foreach (KeyValuePair<string, object> range in _settingsProcess)
                 settings.Add(range.Key, range.Value);
 

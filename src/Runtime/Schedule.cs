@@ -80,7 +80,6 @@ namespace MIROLIX.Flux.Runtime
         private string _schedulerId;
         private TimerCallback _timercallback;
 
-        private int waitTimesCounter;
         #region Attributes
         public string Id { get { return _schedulerId; } set { _schedulerId = value; } }
 
@@ -177,8 +176,6 @@ namespace MIROLIX.Flux.Runtime
             _timercallback = new TimerCallback(Timer_Elapsed);
             // Created stopped; Restart sets the interval but the timer runs only after Start.
             _timer = new System.Threading.Timer(_timercallback, null, Timeout.Infinite, Timeout.Infinite);
-
-            waitTimesCounter = 0;
 
             Restart();
         }
