@@ -460,7 +460,7 @@ namespace MIROLIX.Flux.Runtime
                         _eventLog.WriteLog(EventType.Trace, "ThreadSettings.Load()", null, string.Format("Cargando: {0} hilos", dicsThreadParameters.Count));
                         foreach (KeyValuePair<string, Dictionary<string, object>> dic in dicsThreadParameters)
                         {
-                            if (dic.Value != null && dic.Value.ContainsKey("IsDisabled") && !Core.ToBoolean(dic.Value["IsDisabled"]))
+                            if (dic.Value != null && IsEnabled(dic.Value))
                             {
                                 process = new Process();
                                 process.IsLoaded = false;
@@ -488,6 +488,14 @@ namespace MIROLIX.Flux.Runtime
                 _eventLog.WriteLog(EventType.Error, "Worker.Start()", ex);
             }
             return (response);
+        }
+
+        /// <summary>
+        /// Only a thread whose settings hold IsDisabled as false is loaded and kept running.
+        /// </summary>
+        private static bool IsEnabled(Dictionary<string, object> threadSettings)
+        {
+            return threadSettings.ContainsKey("IsDisabled") && !Core.ToBoolean(threadSettings["IsDisabled"]);
         }
 
         private void SetConfigNewProcess(ref Process fluxProcess, Dictionary<string, object> dic)
@@ -1875,7 +1883,7 @@ namespace MIROLIX.Flux.Runtime
                                 }
                             }
                             // As in Start(), a disabled thread is not loaded.
-                            if (setAsNew && tempCurrentProcess.ContainsKey("IsDisabled") && !Core.ToBoolean(tempCurrentProcess["IsDisabled"]))
+                            if (setAsNew && IsEnabled(tempCurrentProcess))
                             {
                                 //Proceso fue leido, pero no está en el diccionario de ejecución
                                 Process currentProcess = new Process();
@@ -1915,7 +1923,7 @@ namespace MIROLIX.Flux.Runtime
 
                                 // A thread now disabled is stopped as a removed one.
                                 if (tempCurrentProcessToRemove["IdThread"].ToString() == _threadsList.ElementAt(i).Value.Settings["IdThread"].ToString()
-                                    && tempCurrentProcessToRemove.ContainsKey("IsDisabled") && !Core.ToBoolean(tempCurrentProcessToRemove["IsDisabled"]))
+                                    && IsEnabled(tempCurrentProcessToRemove))
                                 {
                                     stillExist = true;
                                 }
